@@ -1,0 +1,9 @@
+namespace NorvoNo.Core.Network;
+
+/// <summary>
+/// Metered is kept apart from Unrestricted so uploads can pause on a costly connection while the
+/// machine is still online.
+/// </summary>
+public enum NetworkStatus { Offline, Metered, Unrestricted }
+
+public sealed record NetworkStatusChangedEventArgs(NetworkStatus Status, bool IsWiFi);
