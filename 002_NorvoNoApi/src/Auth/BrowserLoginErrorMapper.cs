@@ -51,18 +51,18 @@ public static class BrowserLoginErrorMapper
         {
             BrowserLoginFailure.Timeout =>
                 "Sign-in timed out: it was not completed in the browser in time. Try again.",
-            BrowserLoginFailure.AccessDenied => ex.OAuthError == "access_denied"
+            BrowserLoginFailure.AuthorizationDenied => ex.OAuthError == "access_denied"
                 ? "Sign-in was denied in the browser."
                 : WithCode("Sign-in was not authorized in the browser", ex.OAuthError) + ".",
             BrowserLoginFailure.StateMismatch =>
                 "Sign-in was rejected because the browser response did not match this request (security check failed). Start the sign-in again from this app.",
-            BrowserLoginFailure.NetworkError => NetworkMessage,
-            BrowserLoginFailure.ServerRejected => "The server rejected the sign-in" + Details(ex) + ". Try again.",
-            BrowserLoginFailure.Malformed =>
+            BrowserLoginFailure.Network => NetworkMessage,
+            BrowserLoginFailure.TokenExchangeFailed => "The server rejected the sign-in" + Details(ex) + ". Try again.",
+            BrowserLoginFailure.InvalidTokenResponse =>
                 "The server returned an unexpected response during sign-in. Try again later.",
-            BrowserLoginFailure.PortUnavailable =>
+            BrowserLoginFailure.ListenerUnavailable =>
                 "Could not start the local sign-in listener on 127.0.0.1 (no free port or blocked by security software). Sign in with an API key instead.",
-            BrowserLoginFailure.InsecureEndpoint =>
+            BrowserLoginFailure.InvalidServerUrl =>
                 "The configured server address is not secure. Sign-in needs an https:// address (http:// is allowed only for localhost); check Evmeto:ApiBaseUrl.",
             BrowserLoginFailure.BrowserLaunchFailed =>
                 "Could not open the default browser. Sign in with an API key instead.",

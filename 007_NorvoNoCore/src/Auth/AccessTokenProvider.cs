@@ -371,7 +371,7 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
         ex.Reason == BrowserLoginFailure.TokenExchangeFailed && string.Equals(ex.OAuthError, "invalid_grant", StringComparison.Ordinal);
 
     private static bool IsTransient(BrowserLoginException ex) =>
-        ex.Reason is BrowserLoginFailure.TokenEndpointUnavailable or BrowserLoginFailure.OperationCancelled
+        ex.Reason is BrowserLoginFailure.Network or BrowserLoginFailure.OperationCancelled
         || (ex.Reason == BrowserLoginFailure.TokenExchangeFailed && (ex.StatusCode is >= 500 or 408 or 429
             || ex.OAuthError is "temporarily_unavailable" or "server_error"));
 

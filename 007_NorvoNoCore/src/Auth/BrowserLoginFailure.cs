@@ -40,4 +40,7 @@ public enum BrowserLoginFailure
 
     /// <summary>The saved server URL could not be turned into a valid token/authorize endpoint URI.</summary>
     InvalidServerUrl,
+
+    /// <summary>The token request was cancelled or timed out before the server answered.</summary>
+    OperationCancelled,
 }

@@ -1,5 +1,3 @@
-using NorvoNo.Core.Enums;
-
 namespace NorvoNo.Core.Models;
 
 /// <summary>

@@ -11,6 +11,6 @@ public sealed record SyncRootConfig(
     string          LocalPath,
     /// <summary>Windows sync root identifier (from CFAPI registration), used for deregistration.</summary>
     string          SyncRootId,
-    DateTimeOffset? LastSyncCursor,
+    DateTimeOffset? LastSyncCursor      = null,
     bool            Enabled             = true,
     string?         NamespaceClsid      = null);

@@ -6,4 +6,3 @@ namespace NorvoNo.Core.Network;
 /// </summary>
 public enum NetworkStatus { Offline, Metered, Unrestricted }
 
-public sealed record NetworkStatusChangedEventArgs(NetworkStatus Status, bool IsWiFi);

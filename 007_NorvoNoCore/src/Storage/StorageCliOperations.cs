@@ -92,10 +92,10 @@ public sealed class StorageCliOperations
 
         var urlRequest = new UploadUrlRequest(
             Sha256: sha256,
-            SizeBytes: info.Length,
+            Size: info.Length,
             ContentType: contentType,
-            OriginalFileName: name,
-            TargetFolderId: parent.Id,
+            OriginalName: name,
+            ParentId: parent.Id,
             PreferDirect: true);
         var urlResponse = await _api.RequestUploadUrlAsync(urlRequest, ct).ConfigureAwait(false);
 

@@ -891,7 +891,7 @@ public sealed class CallbackDispatcher : IAsyncDisposable
                     fileInfo.Length, TelemetryPii.SanitizePath(fullPath));
             }
 
-            var contentType = ContentTypeResolver.GetForFileName(fullPath);
+            var contentType = Storage.StorageCliOperations.DetectContentType(fullPath);
             // Uses the server-side name from stored state. If there is none, the on-disk file name
             // is used instead.
             var windowsName = local?.ServerName ?? Path.GetFileName(fullPath);
@@ -901,18 +901,18 @@ public sealed class CallbackDispatcher : IAsyncDisposable
                 Id: 0,
                 ItemId: itemId,
                 TeamId: context.TeamId,
-                ParentId: parentId,
+                ParentItemId: parentId,
                 LocalPath: fullPath,
-                WindowsName: windowsName,
+                OriginalName: windowsName,
                 ContentType: contentType,
-                Sha256: currentSha256,
-                SizeBytes: fileInfo.Length,
+                ComputedSha256: currentSha256,
+                FileSize: fileInfo.Length,
                 State: UploadJobState.Pending,
                 Attempts: 0,
-                NextAttemptAt: null,
+                LastError: null,
                 CreatedAt: DateTimeOffset.UtcNow,
                 UpdatedAt: DateTimeOffset.UtcNow,
-                LocalRoot: context.LocalPath);
+                SyncRootPath: context.LocalPath);
 
             var jobId = await _uploadQueue!.EnqueueAsync(job, ct).ConfigureAwait(false);
             _logger.LogInformation("FileClose: queued upload job {JobId} for {PathHash}",

@@ -117,10 +117,10 @@ public sealed class NatsEventHandler
         var placeholder = new PlaceholderCreateInfo(
             ItemId: item.Id,
             WindowsName: windowsName,
-            FileSize: item.Size,
+            Size: item.Size,
             IsDirectory: item.IsDirectory,
-            CreatedUtc: item.Created,
-            ModifiedUtc: item.Updated);
+            ServerCreated: item.Created,
+            ServerUpdated: item.Updated);
 
         // Create placeholder
         try

@@ -359,21 +359,21 @@ public sealed class NewFileWatcher : IAsyncDisposable
         try
         {
             var windowsName = Path.GetFileName(fullPath);
-            var contentType = ContentTypeResolver.GetForFileName(fullPath);
+            var contentType = Storage.StorageCliOperations.DetectContentType(fullPath);
             // Size stays 0 if the file cannot be read at this point; the job is still queued.
             long fileSize = 0;
             try { fileSize = new FileInfo(fullPath).Length; } catch { }
 
             var job = new UploadJob(
                 Id: 0,
-                TempId: null,
+                ItemId: null,
                 TeamId: _teamId,
-                ParentId: null,
-                FilePath: fullPath,
-                WindowsName: windowsName,
+                ParentItemId: null,
+                LocalPath: fullPath,
+                OriginalName: windowsName,
                 ContentType: contentType,
-                DecisionHandle: null,
-                Size: fileSize,
+                ComputedSha256: null,
+                FileSize: fileSize,
                 State: UploadJobState.Pending,
                 Attempts: 0,
                 LastError: null,

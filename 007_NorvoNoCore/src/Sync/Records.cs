@@ -1,5 +1,3 @@
-using NorvoNo.Core.Uploads;
-
 namespace NorvoNo.Core.Sync;
 
 /// <summary>Parameters for acknowledging a dehydrate request. <see cref="Sync.DehydrationReason"/> Reason: why the dehydrate was requested. WasHydrated: true if the file content was already on disk. IsBackground: true during startup reconciliation sweep.</summary>
@@ -12,13 +10,13 @@ public sealed record PlaceholderCreateInfo(string ItemId, string WindowsName, lo
 /// <summary>A row in uploads.db describing one file upload attempt.</summary>
 public sealed record UploadJob(
 	long Id,
-	string ItemId,
+	string? ItemId,
 	string TeamId,
 	string? ParentItemId,
 	string LocalPath,
 	string OriginalName,
 	string ContentType,
-	string ComputedSha256,
+	string? ComputedSha256,
 	long FileSize,
 	UploadJobState State,
 	int Attempts,

@@ -142,7 +142,7 @@ public sealed class ReliableSyncCoordinator : IAsyncDisposable
         int totalEntries = 0;
         do
         {
-            response = await _api.GetDeltaAsync(teamId, since, pageSize: 500, ct).ConfigureAwait(false);
+            response = await _api.GetDeltaAsync(teamId, since, limit: 500, ct).ConfigureAwait(false);
             pageCount++;
             totalEntries += response.Entries.Count;
 
@@ -151,9 +151,9 @@ public sealed class ReliableSyncCoordinator : IAsyncDisposable
                 // With no cursor every entry is reported as an insert; after the first page since
                 // holds the next cursor, so later pages report updates.
                 var evt = new NatsItemEvent(
-                    Action: item.IsDeleted ? "DELETE" : (since == null ? "INSERT" : "UPDATE"),
-                    Item: item,
-                    OccurredAt: DateTimeOffset.UtcNow);
+                    EventType: item.IsDeleted ? "DELETE" : (since == null ? "INSERT" : "UPDATE"),
+                    Record: item,
+                    DispatchedAt: DateTimeOffset.UtcNow);
 
                 await _eventHandler.HandleAsync(teamId, evt, ct).ConfigureAwait(false);
             }

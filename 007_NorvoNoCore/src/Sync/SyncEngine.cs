@@ -364,17 +364,17 @@ public sealed class SyncEngine : IAsyncDisposable
                     ItemId: item.Id,
                     TeamId: root.TeamId,
                     ParentId: item.ParentId,
-                    Name: item.Name,
+                    ServerName: item.Name,
                     WindowsName: ph.WindowsName,
                     RelativePath: relativePath,
                     IsDirectory: item.IsDirectory,
                     Size: item.Size,
-                    Sha256: item.Sha256,
-                    ETag: null,
-                    Hydration: HydrationState.Placeholder,
-                    Created: item.Created,
-                    Updated: item.Updated,
-                    LastSeenAt: DateTimeOffset.UtcNow);
+                    LastKnownServerSha256: item.Sha256,
+                    LocalContentSha256: null,
+                    LocalHydrationState: HydrationState.Placeholder,
+                    ServerCreated: item.Created,
+                    ServerUpdated: item.Updated,
+                    LastSeen: DateTimeOffset.UtcNow);
 
                 // Store entries are written before the placeholders exist on disk; if placeholder
                 // creation fails, the store already lists these items.

@@ -173,7 +173,11 @@ public sealed partial class UploadPipeline : IDisposable
     {
         var job = await _queue.DequeueNextAsync(ct).ConfigureAwait(false);
         if (job is null) return false;
+        return await ProcessDequeuedAsync(job, ct).ConfigureAwait(false);
+    }
 
+    private async Task<bool> ProcessDequeuedAsync(UploadJob job, CancellationToken ct)
+    {
         // The job is marked in progress before processing, so a crash leaves it in a state the
         // queue can recognise.
         await _queue.MarkInProgressAsync(job.Id, ct).ConfigureAwait(false);
@@ -187,7 +191,7 @@ public sealed partial class UploadPipeline : IDisposable
         {
             _logger.LogWarning(ex, "Transient upload failure job={JobId}", job.Id);
             await _queue.MarkFailedAsync(job.Id, ex.Message, ct).ConfigureAwait(false);
-            _eventBus?.PublishUploadFailed(new UploadFailedEventArgs(job.Id, job.TeamId, job.OriginalName, ex.Message, WillRetry: false, job.Attempts + 1));
+            _eventBus?.PublishUploadFailed(new UploadFailedEventArgs(job.Id, job.TeamId, job.OriginalName, ex.Message, isPermanent: false, job.Attempts + 1));
             return true;
         }
         catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
@@ -195,14 +199,14 @@ public sealed partial class UploadPipeline : IDisposable
             // HttpClient.Timeout fired (not user cancellation) — treat as transient
             _logger.LogWarning(ex, "Upload timeout job={JobId}", job.Id);
             await _queue.MarkFailedAsync(job.Id, "Request timed out", ct).ConfigureAwait(false);
-            _eventBus?.PublishUploadFailed(new UploadFailedEventArgs(job.Id, job.TeamId, job.OriginalName, "Request timed out", WillRetry: false, job.Attempts + 1));
+            _eventBus?.PublishUploadFailed(new UploadFailedEventArgs(job.Id, job.TeamId, job.OriginalName, "Request timed out", isPermanent: false, job.Attempts + 1));
             return true;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Upload failed permanently job={JobId}", job.Id);
             await _queue.MarkFailedAsync(job.Id, ex.Message, ct).ConfigureAwait(false);
-            _eventBus?.PublishUploadFailed(new UploadFailedEventArgs(job.Id, job.TeamId, job.OriginalName, ex.Message, WillRetry: true, job.Attempts + 1));
+            _eventBus?.PublishUploadFailed(new UploadFailedEventArgs(job.Id, job.TeamId, job.OriginalName, ex.Message, isPermanent: true, job.Attempts + 1));
             EvmetoMetrics.UploadErrors.Add(1);
             return true;
         }
@@ -424,12 +428,12 @@ public sealed partial class UploadPipeline : IDisposable
         // 5. Confirm upload
         var confirmReq = new ConfirmUploadRequest(
             Sha256: sha256,
-            Name: targetName,
-            MimeType: job.ContentType,
-            FileSize: job.FileSize,
+            OriginalName: targetName,
+            ContentType: job.ContentType,
+            Size: job.FileSize,
             ParentId: parentId,
             TeamId: job.TeamId,
-            Source: "windows-sync");
+            SourceType: "windows-sync");
 
         var newItemId = await _api.ConfirmUploadAsync(confirmReq, ct).ConfigureAwait(false);
 
@@ -481,17 +485,17 @@ public sealed partial class UploadPipeline : IDisposable
                     ItemId: newItemId,
                     TeamId: job.TeamId,
                     ParentId: job.ParentItemId,
-                    RemoteName: job.OriginalName,
-                    LocalFileName: fileName,
+                    ServerName: job.OriginalName,
+                    WindowsName: fileName,
                     RelativePath: relativePath,
-                    IsFolder: false,
+                    IsDirectory: false,
                     Size: job.FileSize,
                     LastKnownServerSha256: sha256,
                     LocalContentSha256: sha256,
                     LocalHydrationState: HydrationState.Hydrated,
                     LastSeen: DateTimeOffset.UtcNow,
-                    UpdatedAt: DateTimeOffset.UtcNow,
-                    LocalModifiedAt: DateTimeOffset.UtcNow);
+                    ServerCreated: DateTimeOffset.UtcNow,
+                    ServerUpdated: DateTimeOffset.UtcNow);
                 await _store.UpsertFileStateAsync(newState, ct).ConfigureAwait(false);
                 _logger.LogDebug("Upload: inserted local state for new item {ItemId}", newItemId);
             }

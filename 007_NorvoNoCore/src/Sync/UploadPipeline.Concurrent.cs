@@ -1,0 +1,38 @@
+using Microsoft.Extensions.Logging;
+
+namespace NorvoNo.Core.Sync;
+
+public sealed partial class UploadPipeline
+{
+    /// <summary>
+    /// Runs one dequeued job as <see cref="ProcessNextAsync"/> does, then returns the slot the run
+    /// loop took for it, on every path.
+    /// </summary>
+    private async Task ProcessJobConcurrentAsync(UploadJob job, CancellationToken ct)
+    {
+        var slot = _concurrencySemaphore;
+        try
+        {
+            await ProcessDequeuedAsync(job, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // Shutdown: the job stays in the queue in its current state.
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Upload job {JobId} could not be processed", job.Id);
+        }
+        finally
+        {
+            try
+            {
+                slot.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The limit changed meanwhile and the old semaphore was disposed.
+            }
+        }
+    }
+}
