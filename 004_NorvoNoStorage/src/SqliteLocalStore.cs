@@ -253,7 +253,7 @@ public sealed class SqliteLocalStore : ILocalStore, IAsyncDisposable
             cmd.Parameters.AddWithValue("$localSha256", (object?)state.LocalContentSha256 ?? DBNull.Value);
             // The hydration state is stored as the lower-case enum name, for example "hydrated" or
             // "uploading". ReadFileState matches these names case-insensitively and reads any
-            // other text as Dehydrated, so a renamed or new enum member reads back as Dehydrated
+            // other text as Placeholder, so a renamed or new enum member reads back as Placeholder
             // unless its name is added to that switch.
             cmd.Parameters.AddWithValue("$hydration", state.LocalHydrationState.ToString().ToLowerInvariant());
             // All three timestamps use the round-trip format that ReadFileState parses back with
@@ -385,7 +385,7 @@ public sealed class SqliteLocalStore : ILocalStore, IAsyncDisposable
                 "hydrated" => HydrationState.Hydrated,
                 "dirty"    => HydrationState.Dirty,
                 "uploading"=> HydrationState.Uploading,
-                _          => HydrationState.Dehydrated,
+                _          => HydrationState.Placeholder,
             },
             DateTimeOffset.Parse(reader.GetString(11)),
             DateTimeOffset.Parse(reader.GetString(12)),

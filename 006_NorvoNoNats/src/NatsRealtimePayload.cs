@@ -74,7 +74,7 @@ public sealed class NatsRealtimePayload
             Id: id,
             TeamId: teamId,
             ParentId: parentId,
-            Title: title,
+            Name: title,
             IsDirectory: isDirectory,
             Size: size,
             Sha256: sha256,
