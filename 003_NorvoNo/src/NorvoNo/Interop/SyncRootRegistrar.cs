@@ -125,7 +125,7 @@ public sealed class SyncRootRegistrar : ISyncRootRegistrar
             TeamName: team.Name,
             LocalPath: localPath,
             SyncRootId: syncRootId,
-            LastSyncedAt: null,
+            LastSyncCursor: null,
             Enabled: true,
             NamespaceClsid: namespaceClsid
         );

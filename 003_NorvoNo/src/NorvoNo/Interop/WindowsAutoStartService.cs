@@ -98,7 +98,7 @@ public sealed class WindowsAutoStartService : IAutoStartService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to get MSIX startup task state");
-            return AutoStartState.NotAvailable;
+            return AutoStartState.NotSupported;
         }
     }
 
@@ -120,7 +120,7 @@ public sealed class WindowsAutoStartService : IAutoStartService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to enable MSIX startup task");
-            return AutoStartState.NotAvailable;
+            return AutoStartState.NotSupported;
         }
     }
 
@@ -164,12 +164,12 @@ public sealed class WindowsAutoStartService : IAutoStartService
     private AutoStartState EnableRegistry()
     {
         // The Run key is opened, not created; if it is absent, auto-start is reported as
-        // NotAvailable.
+        // NotSupported.
         using var key = Registry.CurrentUser.OpenSubKey(RegistryRunKey, writable: true);
         if (key is null)
         {
             _logger.LogWarning("Cannot open Run registry key for writing");
-            return AutoStartState.NotAvailable;
+            return AutoStartState.NotSupported;
         }
 
         // The path is quoted so a path containing spaces is taken as one argument; "--minimized"

@@ -114,7 +114,7 @@ public sealed class WindowsNetworkMonitor : INetworkMonitor, IAsyncDisposable
         {
             NetworkCostType.Fixed => NetworkStatus.Metered,
             NetworkCostType.Variable => NetworkStatus.Metered,
-            _ => NetworkStatus.Unmetered,
+            _ => NetworkStatus.Unrestricted,
         };
 
         return (status, isWiFi);

@@ -435,7 +435,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
 
                 // Serialize the item ID as the identity blob.
                 var serialized = System.Text.Encoding.UTF8.GetBytes(
-                    System.Text.Json.JsonSerializer.Serialize(new { itemId = p.ItemId, v = 1 }));
+                    System.Text.Json.JsonSerializer.Serialize(new { id = p.ItemId, v = 1 }));
 
                 // Pin the serialized blob so CfCreatePlaceholders can read it.
                 pinnedHandles[i] = GCHandle.Alloc(serialized, GCHandleType.Pinned);
