@@ -15,7 +15,7 @@ public sealed record ConfirmUploadRequestDto(
     [property: JsonPropertyName("parentId")] string? ParentId,
     [property: JsonPropertyName("teamId")] string? TeamId,
     [property: JsonPropertyName("sourceType")] string? SourceType,
-    [property: JsonPropertyName("description")] string? Description);
+    [property: JsonPropertyName("description")] string? Description = null);
 
 /// <summary>
 /// Created distinguishes a newly made item from an existing one the service matched to this

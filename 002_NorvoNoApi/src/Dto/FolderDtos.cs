@@ -20,6 +20,10 @@ public sealed record TreeItemDto(
     [property: JsonPropertyName("updated")] DateTimeOffset Updated,
     [property: JsonPropertyName("expiresAt")] DateTimeOffset? ExpiresAt)
 {
+    /// <summary>The team the item belongs to; a tree request names only the folder.</summary>
+    [JsonPropertyName("teamId")]
+    public string? TeamId { get; init; }
+
     /// <summary>Display name: prefer <c>title</c> (backend field name), then originalName/name/Id.</summary>
     public string Name
         => GetStringFromData("title")

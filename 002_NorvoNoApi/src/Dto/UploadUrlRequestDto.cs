@@ -19,7 +19,7 @@ public sealed record UploadUrlRequestDto(
     string OriginalName,
 
     [property: JsonPropertyName("parentId")]
-    string ParentId,
+    string? ParentId,
 
     [property: JsonPropertyName("preferDirect")]
     bool PreferDirect = false);

@@ -25,7 +25,7 @@ public sealed record Item(
     string? ContentType,
     DateTimeOffset Created,
     DateTimeOffset Updated,
-    DateTimeOffset? Deleted)
+    DateTimeOffset? Deleted = null)
 {
     /// <summary>
     /// Gets whether this item has been deleted.
