@@ -112,7 +112,7 @@ public sealed class NatsEventHandler
         // folder on Windows.
         var parentAbsPath = string.IsNullOrEmpty(parentRelPath)
             ? syncRootPath
-            : Path.Combine(syncRootPath, parentRelPath);
+            : SyncPathHelper.ToLocalPath(syncRootPath, parentRelPath);
 
         var placeholder = new PlaceholderCreateInfo(
             ItemId: item.Id,
@@ -155,9 +155,8 @@ public sealed class NatsEventHandler
     }
 
     /// <summary>
-    /// Refreshes stored server metadata and drops a stale hydrated copy when server content
-    /// changes. RelativePath and WindowsName are left as stored, so a rename or move here changes
-    /// ServerName only.
+    /// Refreshes stored server metadata, drops a stale hydrated copy when server content changes,
+    /// and moves the local entry when the server renamed or moved the item.
     /// </summary>
     private async Task HandleUpdateAsync(
         string teamId, Item item, LocalFileState existing,
@@ -173,7 +172,7 @@ public sealed class NatsEventHandler
         // demand and directories have no content hash.
         if (sha256Changed && existing.LocalHydrationState == HydrationState.Hydrated && !item.IsDirectory)
         {
-            var fullPath = Path.Combine(syncRootPath, existing.RelativePath);
+            var fullPath = SyncPathHelper.ToLocalPath(syncRootPath, existing.RelativePath);
             try
             {
                 await _cldApi.DehydratePlaceholderAsync(fullPath, ct).ConfigureAwait(false);
@@ -185,11 +184,40 @@ public sealed class NatsEventHandler
             }
         }
 
+        // A rename or move takes a name no other sibling holds, e.g. "Report (1).txt", and the
+        // local entry follows it.
+        var relativePath = existing.RelativePath;
+        if (item.Name != existing.ServerName || item.ParentId != existing.ParentId)
+        {
+            var siblings = await _store.ListChildrenAsync(teamId, item.ParentId!, ct).ConfigureAwait(false);
+            windowsName = WindowsNameSanitizer.ResolveCollision(windowsName, new HashSet<string>(
+                siblings.Where(s => s.ItemId != item.Id).Select(s => s.WindowsName), StringComparer.OrdinalIgnoreCase));
+            var parentRelPath = item.ParentId is null
+                ? string.Empty
+                : await _mapper.BuildRelativePathAsync(item.ParentId, teamId, _store, ct).ConfigureAwait(false);
+            relativePath = string.IsNullOrEmpty(parentRelPath) ? windowsName : parentRelPath + "\\" + windowsName;
+            try
+            {
+                SyncPathHelper.MoveLocalEntry(syncRootPath, existing.RelativePath, relativePath);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Failed to move {ItemId} to its new server location", item.Id);
+            }
+        }
+        else
+        {
+            windowsName = existing.WindowsName;
+        }
+
         // A null server hash keeps the last known one, so an event without a hash never counts as
         // a content change.
         var updated = existing with
         {
             ServerName = item.Name,
+            WindowsName = windowsName,
+            RelativePath = relativePath,
+            ParentId = item.ParentId,
             LastKnownServerSha256 = item.Sha256 ?? existing.LastKnownServerSha256,
             LocalHydrationState = sha256Changed && existing.LocalHydrationState == HydrationState.Hydrated
                 ? HydrationState.Placeholder
@@ -221,7 +249,7 @@ public sealed class NatsEventHandler
         var syncRootPath = _syncRoots.GetLocalPath(teamId);
         if (syncRootPath is not null)
         {
-            var fullPath = Path.Combine(syncRootPath, existing.RelativePath);
+            var fullPath = SyncPathHelper.ToLocalPath(syncRootPath, existing.RelativePath);
             try
             {
                 // Directory.Delete with recursive false throws on a non-empty folder; that is

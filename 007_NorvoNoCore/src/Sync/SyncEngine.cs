@@ -146,9 +146,12 @@ public sealed class SyncEngine : IAsyncDisposable
         _teamConnectionKeys[root.TeamId] = connectionKey;
         _teamContexts[root.TeamId] = context;
 
-        // If the reliable coordinator is available, use it for sync lifecycle
+        // If the reliable coordinator is available, use it for sync lifecycle, after the initial
+        // sync of a team that has never completed one
         if (_coordinator != null)
         {
+            if (await _store.GetSyncCursorAsync(root.TeamId, ct).ConfigureAwait(false) is null)
+                await InitialSyncAsync(root, ct).ConfigureAwait(false);
             await _coordinator.StartTeamAsync(root.TeamId, ct).ConfigureAwait(false);
         }
         else
@@ -269,7 +272,7 @@ public sealed class SyncEngine : IAsyncDisposable
             if (existing is not null)
             {
                 // Delete the placeholder from the local file system
-                var itemPath = Path.Combine(root.LocalPath, existing.RelativePath);
+                var itemPath = SyncPathHelper.ToLocalPath(root.LocalPath, existing.RelativePath);
                 // Non-recursive delete throws on a non-empty folder; the exception leaves the
                 // store entry in place and aborts the rest of the batch.
                 if (item.IsDirectory)
@@ -360,6 +363,11 @@ public sealed class SyncEngine : IAsyncDisposable
                     relativePath = parentState is not null ? $"{parentState.RelativePath}\\{ph.WindowsName}" : ph.WindowsName;
                 }
 
+                // A renamed or moved item's local entry follows it to its new path.
+                var previous = await _store.GetFileStateAsync(item.Id, ct).ConfigureAwait(false);
+                if (previous is not null && previous.RelativePath != relativePath)
+                    SyncPathHelper.MoveLocalEntry(root.LocalPath, previous.RelativePath, relativePath);
+
                 var state = new LocalFileState(
                     ItemId: item.Id,
                     TeamId: root.TeamId,
@@ -394,7 +402,7 @@ public sealed class SyncEngine : IAsyncDisposable
         var state = await _store.GetFileStateAsync(itemId, ct).ConfigureAwait(false);
         if (state is null) return null;
 
-        return Path.Combine(syncRootPath, state.RelativePath);
+        return SyncPathHelper.ToLocalPath(syncRootPath, state.RelativePath);
     }
 
     /// <summary>
@@ -415,9 +423,8 @@ public sealed class SyncEngine : IAsyncDisposable
         {
             try
             {
-                // Uses the cursor carried on the root record, not the store cursor used at start;
-                // without one, changes from the last 30 days are fetched.
-                var cursor = root.LastSyncCursor ?? DateTimeOffset.UtcNow.AddDays(-30);
+                // The stored delta cursor; without one, changes from the last 30 days are fetched.
+                var cursor = await _store.GetSyncCursorAsync(root.TeamId, ct).ConfigureAwait(false) ?? DateTimeOffset.UtcNow.AddDays(-30);
                 await DeltaSyncAsync(root, cursor, ct).ConfigureAwait(false);
             }
             catch (Exception ex)

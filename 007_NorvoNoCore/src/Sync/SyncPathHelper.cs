@@ -91,6 +91,26 @@ public static class SyncPathHelper
     }
 
     /// <summary>
+    /// Absolute local path of a backslash-separated relative path under the sync root, with the
+    /// separators of the platform it runs on.
+    /// </summary>
+    public static string ToLocalPath(string syncRootPath, string relativePath)
+        => Path.Combine(syncRootPath, relativePath.Replace('\\', Path.DirectorySeparatorChar));
+
+    /// <summary>
+    /// Moves a file or folder of the sync root to a new relative path; nothing happens when the
+    /// source is absent or another entry already holds the target.
+    /// </summary>
+    public static void MoveLocalEntry(string syncRootPath, string fromRelativePath, string toRelativePath)
+    {
+        var from = ToLocalPath(syncRootPath, fromRelativePath);
+        var to = ToLocalPath(syncRootPath, toRelativePath);
+        if (Path.Exists(to) && !string.Equals(from, to, StringComparison.OrdinalIgnoreCase)) return;
+        if (File.Exists(from)) File.Move(from, to);
+        else if (Directory.Exists(from)) Directory.Move(from, to);
+    }
+
+    /// <summary>
     /// Determines whether two relative paths share the same parent directory.
     /// </summary>
     public static bool HaveSameParent(string path1, string path2)

@@ -437,21 +437,6 @@ public sealed partial class UploadPipeline : IDisposable
 
         var newItemId = await _api.ConfirmUploadAsync(confirmReq, ct).ConfigureAwait(false);
 
-        // 5b. If this was an update (SafeUpdate), delete the old item entry server-side
-        if (job.ItemId is not null && job.ItemId != newItemId && decision is SafeUpdate)
-        {
-            try
-            {
-                // best-effort delete of old item version to avoid duplicates
-                await _api.DeleteItemAsync(job.ItemId!, ct).ConfigureAwait(false);
-                _logger.LogDebug("Deleted old item {OldId} after update to {NewId}", job.ItemId, newItemId);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "Could not delete old item {Id}", job.ItemId);
-            }
-        }
-
         // 6. Update local state
         if (job.ItemId is not null)
         {
@@ -469,6 +454,8 @@ public sealed partial class UploadPipeline : IDisposable
                     LastSeen = DateTimeOffset.UtcNow,
                 };
                 await _store.UpsertFileStateAsync(updated, ct).ConfigureAwait(false);
+                if (newItemId != job.ItemId)
+                    await _store.DeleteFileStateAsync(job.ItemId, ct).ConfigureAwait(false);
             }
         }
         else
@@ -479,7 +466,7 @@ public sealed partial class UploadPipeline : IDisposable
             {
                 var fileName = Path.GetFileName(job.LocalPath);
                 var relativePath = job.SyncRootPath is not null
-                    ? Path.GetRelativePath(job.SyncRootPath, job.LocalPath)
+                    ? Path.GetRelativePath(job.SyncRootPath, job.LocalPath).Replace(Path.DirectorySeparatorChar, '\\')
                     : fileName;
                 var newState = new LocalFileState(
                     ItemId: newItemId,
@@ -502,6 +489,22 @@ public sealed partial class UploadPipeline : IDisposable
             catch (Exception ex)
             {
                 _logger.LogDebug(ex, "Upload: could not insert local state for new item {ItemId}", newItemId);
+            }
+        }
+
+        // 5b. If this was an update (SafeUpdate), delete the old item entry server-side, after its
+        // local state is gone, so the server's delete event for it leaves the local file alone
+        if (job.ItemId is not null && job.ItemId != newItemId && decision is SafeUpdate)
+        {
+            try
+            {
+                // best-effort delete of old item version to avoid duplicates
+                await _api.DeleteItemAsync(job.ItemId!, ct).ConfigureAwait(false);
+                _logger.LogDebug("Deleted old item {OldId} after update to {NewId}", job.ItemId, newItemId);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Could not delete old item {Id}", job.ItemId);
             }
         }
 

@@ -1,0 +1,115 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using NorvoNo.Core.Abstractions;
+using NorvoNo.Core.Events;
+using NorvoNo.Core.Models;
+using NorvoNo.Core.Sync;
+using NorvoNo.Core.Testing;
+
+namespace NorvoNo.Tests.Sync;
+
+public sealed class UploadPipelineTests : SyncTestBase
+{
+    private readonly StorageEndpoint _storage = new();
+    private readonly FakePlaceholderConverter _converter = new();
+    private readonly SyncEventBus _bus = new();
+
+    private UploadPipeline Pipeline() => new(Api, Queue, new StreamingFileHasher(), Store, new ConflictDetector(),
+        new HttpClient(_storage), NullLogger<UploadPipeline>.Instance, _converter, eventBus: _bus);
+
+    private async Task<(string Path, string Sha)> Enqueue(string relative, string content, string? itemId = null, string? parentId = null)
+    {
+        var path = Path.Combine([Root, .. relative.Split('\\')]);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+        _converter.AddPlaceholder(path);
+        await Queue.EnqueueAsync(new UploadJob(0, itemId, "team", parentId, path, Path.GetFileName(path), "text/plain", null,
+            content.Length, UploadJobState.Pending, 0, null, T0, T0, Root));
+        return (path, Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(content))));
+    }
+
+    [Fact]
+    public async Task A_new_file_is_put_confirmed_recorded_and_its_placeholder_takes_the_new_identity()
+    {
+        var (path, sha) = await Enqueue("Docs\\new.txt", "hello", parentId: "d1");
+        Api.Confirm = _ => "new-1";
+
+        Assert.True(await Pipeline().ProcessNextAsync());
+
+        Assert.Equal([new UploadUrlRequest(sha, 5, "text/plain", "new.txt", "d1"),
+            new ConfirmUploadRequest(sha, "new.txt", "text/plain", 5, "d1", "team", "windows-sync")], Api.Calls);
+        Assert.Equal([("PUT https://upload.test/put", "hello", "text/plain")], _storage.Requests);
+        var state = (await Store.GetFileStateAsync("new-1"))!;
+        Assert.Equal(("d1", "new.txt", "Docs\\new.txt", sha, HydrationState.Hydrated),
+            (state.ParentId, state.WindowsName, state.RelativePath, state.LastKnownServerSha256, state.LocalHydrationState));
+        Assert.Equal([(path, "new-1")], _converter.UpdateIdentityCalls);
+        Assert.Empty(await Queue.GetPendingAsync());
+    }
+
+    [Fact]
+    public async Task An_edit_whose_content_the_server_holds_is_confirmed_without_a_put_and_replaces_the_old_item()
+    {
+        await Store.UpsertFileStateAsync(new LocalFileState("old-1", "team", null, "r.txt", "r.txt", "r.txt", false, 2, "v1", "v1",
+            HydrationState.Hydrated, T0, T0, T0));
+        var (path, sha) = await Enqueue("r.txt", "v2", itemId: "old-1");
+        Api.UploadUrl = _ => new(true, "blob-9", null, "direct");
+        Api.Confirm = _ => "new-2";
+        LocalFileState? oldStateWhenDeleted = null;
+        Api.OnDelete = async id => oldStateWhenDeleted = await Store.GetFileStateAsync(id);
+
+        Assert.True(await Pipeline().ProcessNextAsync());
+
+        Assert.Empty(_storage.Requests);
+        Assert.Equal([typeof(UploadUrlRequest), typeof(ConfirmUploadRequest), typeof(string)], Api.Calls.Select(c => c.GetType()));
+        Assert.Equal("delete old-1", Api.Calls[2]);
+        Assert.Null(oldStateWhenDeleted);
+        Assert.Null(await Store.GetFileStateAsync("old-1"));
+        Assert.Equal(("r.txt", sha), await Store.GetFileStateAsync("new-2") is { } s ? (s.RelativePath, s.LocalContentSha256) : default);
+        Assert.Equal([(path, "new-2")], _converter.UpdateIdentityCalls);
+    }
+
+    [Fact]
+    public async Task Transient_failures_retry_up_to_the_limit_and_a_permanent_failure_is_reported_as_such()
+    {
+        var failures = new List<UploadFailedEventArgs>();
+        _bus.UploadFailed += (_, e) => failures.Add(e);
+        var pipeline = Pipeline();
+        _storage.Status = HttpStatusCode.ServiceUnavailable;
+        await Enqueue("a.txt", "a");
+
+        for (var i = 0; i < Queue.MaxRetryAttempts; i++)
+            Assert.True(await pipeline.ProcessNextAsync());
+        Assert.False(await pipeline.ProcessNextAsync());
+
+        var failed = Assert.Single(await Queue.GetRecentFailedAsync());
+        Assert.Equal((UploadJobState.Failed, Queue.MaxRetryAttempts), (failed.State, failed.Attempts));
+        Assert.Equal(Enumerable.Range(1, Queue.MaxRetryAttempts), failures.Select(f => f.Attempts));
+        Assert.All(failures, f => Assert.False(f.IsPermanent));
+        Assert.Equal(Queue.MaxRetryAttempts, _storage.Requests.Count);
+
+        _storage.Status = HttpStatusCode.OK;
+        Api.Confirm = _ => throw new InvalidOperationException("name rejected");
+        await Enqueue("b.txt", "b");
+        failures.Clear();
+
+        Assert.True(await pipeline.ProcessNextAsync());
+
+        Assert.True(Assert.Single(failures).IsPermanent);
+        Assert.Equal("name rejected", (await Queue.GetPendingAsync()).Single(j => j.OriginalName == "b.txt").LastError);
+    }
+
+    private sealed class StorageEndpoint : HttpMessageHandler
+    {
+        public HttpStatusCode Status { get; set; } = HttpStatusCode.OK;
+        public List<(string Request, string Body, string? ContentType)> Requests { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Requests.Add(($"{request.Method} {request.RequestUri}", await request.Content!.ReadAsStringAsync(ct),
+                request.Content.Headers.ContentType?.MediaType));
+            return new HttpResponseMessage(Status);
+        }
+    }
+}
