@@ -16,8 +16,8 @@ public interface IBrowserLoginService
     /// denial, token-exchange failure, malformed token response, transport failure, or browser
     /// launch failure — ahead of any tokens being persisted or any account being mounted.
     ///
-    /// <paramref name="onAuthorizationUrl"/>, when supplied, is invoked synchronously — <b>before
-    /// the listener is bound and well before the external browser is ever opened</b> — with the
+    /// <paramref name="onAuthorizationUrl"/>, when supplied, is invoked synchronously — <b>after
+    /// the listener is bound and before the external browser is opened</b> — with the
     /// exact authorization URI this method is about to use. It exists solely so callers (and
     /// tests) can observe the production loopback port without simulating an actual browser
     /// redirect; it must not be used to mutate shared wizard state (it both UI-thread and
