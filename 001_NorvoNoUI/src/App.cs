@@ -77,11 +77,12 @@ public partial class App : Application
         // messages are still recorded when startup stops early. Files roll daily or at 1 GiB, and
         // 7 are kept.
         var bootstrapLogger = new LoggerConfiguration()
-            .WriteTo.File(new Serilog.Formatting.Compact.CompactJsonFormatter(),
-                path: Path.Combine(appDataPath, "logs", "belrevia-.json"),
+            .WriteTo.File(new Serilog.Formatting.Compact.RenderedCompactJsonFormatter(),
+                path: Path.Combine(appDataPath, "logs", "norvono-.json"),
                 retainedFileCountLimit: 7,
                 fileSizeLimitBytes: 1_073_741_824,
-                rollingInterval: RollingInterval.Day)
+                rollingInterval: RollingInterval.Day,
+                shared: true)
             .CreateLogger();
 
         // dispose: false keeps the bootstrap logger alive when this factory is disposed.
@@ -108,11 +109,12 @@ public partial class App : Application
                 .Enrich.FromLogContext()
                 .Enrich.WithThreadId()
                 .Enrich.WithProcessId()
-                .WriteTo.File(new Serilog.Formatting.Compact.CompactJsonFormatter(),
-                    path: Path.Combine(appDataPath, "logs", "belrevia-.json"),
+                .WriteTo.File(new Serilog.Formatting.Compact.RenderedCompactJsonFormatter(),
+                    path: Path.Combine(appDataPath, "logs", "norvono-.json"),
                     retainedFileCountLimit: 7,
                     fileSizeLimitBytes: 1_073_741_824,
-                    rollingInterval: RollingInterval.Day)
+                    rollingInterval: RollingInterval.Day,
+                    shared: true)
                 .WriteTo.Console(
                     outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}"))
             .ConfigureAppConfiguration((ctx, config) =>
@@ -230,7 +232,7 @@ public partial class App : Application
         // Auto-start service
         services.AddSingleton<IAutoStartService>(sp => new WindowsAutoStartService(
             sp.GetRequiredService<IPackageDetector>(),
-            exePath: System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName!,
+            uiExecutablePath: System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName!,
             sp.GetRequiredService<ILogger<WindowsAutoStartService>>()));
 
         // Network monitor
@@ -308,7 +310,7 @@ public partial class App : Application
                 networkMonitor: sp.GetService<INetworkMonitor>(),
                 configChangeNotifier: sp.GetService<IConfigChangeNotifier>(),
                 eventBus: sp.GetService<ISyncEventBus>(),
-                maxConcurrency: config.MaxConcurrentUploads);
+                initialMaxConcurrent: config.MaxConcurrentUploads);
         });
 
         // Storage options, bound from the "Storage" configuration section.
@@ -415,7 +417,7 @@ public partial class App : Application
         services.AddTransient<SettingsViewModel>();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // Dispose tray icon first to prevent window leak
         try
@@ -427,15 +429,21 @@ public partial class App : Application
         }
         catch { /* Best effort */ }
 
-        // Await IHost.StopAsync so host-managed services get their
-        // shutdown hook before the process exits.
+        // Wait for IHost.StopAsync so host-managed services get their shutdown hook before the
+        // process exits: WPF ends the process when OnExit returns. The wait runs the stop on a pool
+        // thread, so no continuation in it needs this blocked UI thread.
         try
         {
             // The host gets at most 10 seconds to stop its hosted services, which include the
             // upload pipeline, network monitor, sync engine and toast service. After that it is
-            // disposed, and any singletons it created are disposed with it.
-            await _host!.StopAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
-            _host!.Dispose();
+            // disposed, and any singletons it created are disposed with it (some only
+            // asynchronously, hence DisposeAsync).
+            var host = _host!;
+            Task.Run(async () =>
+            {
+                await host.StopAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
+                await ((IAsyncDisposable)host).DisposeAsync().ConfigureAwait(false);
+            }).GetAwaiter().GetResult();
         }
         catch { /* Best effort */ }
 

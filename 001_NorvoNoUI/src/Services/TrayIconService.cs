@@ -9,7 +9,7 @@ using NorvoNo.Core.Models;
 using NorvoNo.Core.Sync;
 using NorvoNo.UI.ViewModels;
 using NorvoNo.UI.Views;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Extensions.Logging;
 using IServiceProvider = System.IServiceProvider;
 
@@ -76,6 +76,9 @@ public sealed class TrayIconService : IDisposable
             ToolTipText = "NorvoNo",
             IconSource = NormalIcon,
         };
+        // An icon made in code, outside any window, is created here; without the argument the
+        // process would also be put in efficiency mode.
+        _trayIcon.ForceCreate(enablesEfficiencyMode: false);
 
         _trayIcon.TrayRightMouseDown += (_, _) =>
         {
@@ -385,10 +388,10 @@ public sealed class TrayIconService : IDisposable
 
             switch (e.Current)
             {
-                case SyncState.Paused:
+                case SyncState.ManuallyPaused:
                     tray.ToolTipText = "NorvoNo — Sync paused";
                     break;
-                case SyncState.WaitingForNetwork:
+                case SyncState.NetworkPaused:
                     tray.ToolTipText = "NorvoNo — Waiting for network";
                     break;
                 case SyncState.Syncing:

@@ -38,6 +38,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     private readonly ILogger<MainViewModel> _logger;
     private readonly Action<Action> _dispatch;
     private bool _disposed;
+    // From the stored config, read in InitialiseAsync; until then the default (false).
+    private bool _syncOnMeteredConnection;
 
     // ---------------------------------------------------------------------
     // Observable state
@@ -214,18 +216,20 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             var doneTask = _queue.GetDoneTodayCountAsync(ct);
             var bytesTask = _queue.GetBytesTransferredTodayAsync(ct);
             var rootsTask = _localStore.GetSyncRootsAsync(ct);
+            var configTask = _configService.GetConfigAsync(ct);
 
-            // WhenAll lets the five queries run at the same time, and the first failure reaches
+            // WhenAll lets the six queries run at the same time, and the first failure reaches
             // the catch below. The awaits that follow only read results that are already there.
             // Because of ConfigureAwait(false), the code after this point may run off the UI
             // thread, so every collection and property change goes through Dispatch.
-            await Task.WhenAll(failedTask, previewTask, doneTask, bytesTask, rootsTask).ConfigureAwait(false);
+            await Task.WhenAll(failedTask, previewTask, doneTask, bytesTask, rootsTask, configTask).ConfigureAwait(false);
 
             var failed = await failedTask;
             var preview = await previewTask;
             var done = await doneTask;
             var bytes = await bytesTask;
             var roots = await rootsTask;
+            var config = await configTask;
 
             // With the default dispatcher this does nothing when Application.Current is null, so
             // the loaded data is thrown away without any log entry.
@@ -248,6 +252,9 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
                 SyncRootsConfigured = roots.Count;
                 SyncRootsActive = roots.Count(r => r.Enabled);
+
+                _syncOnMeteredConnection = config.SyncOnMeteredConnection;
+                UpdateStatusFromNetwork(_networkMonitor.CurrentStatus, _networkMonitor.IsWiFi);
             });
         }
         catch (Exception ex)
@@ -529,13 +536,13 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         if (SyncStatus == SyncStatus.Syncing || SyncStatus == SyncStatus.Error)
             return;
 
-        // This runs only when the status is not Syncing or Error. Offline and PausedMetered map
-        // directly, and every other network state shows as Idle. The isWiFi argument does not
-        // change the result.
+        // This runs only when the status is not Syncing or Error. Offline maps directly, Metered
+        // shows as PausedMetered unless syncing on metered connections is allowed, and every other
+        // network state shows as Idle. The isWiFi argument does not change the result.
         SyncStatus = status switch
         {
             NetworkStatus.Offline       => SyncStatus.Offline,
-            NetworkStatus.PausedMetered => SyncStatus.PausedMetered,
+            NetworkStatus.Metered when !_syncOnMeteredConnection => SyncStatus.PausedMetered,
             _                           => SyncStatus.Idle,
         };
     }

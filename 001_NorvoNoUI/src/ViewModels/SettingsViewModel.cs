@@ -266,13 +266,13 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
 
     private void UpdateNetworkStatusDisplay(NetworkStatus status, bool isWiFi)
     {
-        // Metered is tested before Online, so a metered Wi-Fi link shows "Metered Wi-Fi" and never
-        // "Wi-Fi".
+        // Metered is tested before Unrestricted, so a metered Wi-Fi link shows "Metered Wi-Fi" and
+        // never "Wi-Fi".
         CurrentNetworkStatus = status switch
         {
-            NetworkStatus.Unavailable => "Offline",
+            NetworkStatus.Offline     => "Offline",
             NetworkStatus.Metered     => isWiFi ? "Metered Wi-Fi" : "Metered",
-            NetworkStatus.Online      => isWiFi ? "Wi-Fi" : "Ethernet",
+            NetworkStatus.Unrestricted => isWiFi ? "Wi-Fi" : "Ethernet",
             _                         => "Unknown"
         };
     }
