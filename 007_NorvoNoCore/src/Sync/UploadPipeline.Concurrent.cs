@@ -13,6 +13,7 @@ public sealed partial class UploadPipeline
         var slot = _concurrencySemaphore;
         try
         {
+            await PublishQueueDepthAsync().ConfigureAwait(false);
             await ProcessDequeuedAsync(job, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -33,6 +34,23 @@ public sealed partial class UploadPipeline
             {
                 // The limit changed meanwhile and the old semaphore was disposed.
             }
+
+            await PublishQueueDepthAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Tells subscribers how many jobs are pending or in progress.</summary>
+    private async Task PublishQueueDepthAsync()
+    {
+        if (_eventBus is null) return;
+        try
+        {
+            var jobs = await _queue.GetPendingAsync().ConfigureAwait(false);
+            _eventBus.PublishQueueDepthChanged(jobs.Count(j => j.State != UploadJobState.Failed));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Could not read the upload queue depth");
         }
     }
 }
