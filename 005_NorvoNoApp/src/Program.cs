@@ -31,10 +31,10 @@ internal class Program
     {
         // Setup Serilog with OpenTelemetry
         var appDataPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "Evmeto", "Files");
-        // The log folder must exist before the file sink opens log-.json, which rolls daily as
-        // log-YYYYMMDD.json and keeps 7 files of at most 1 GiB each.
+        // The log folder must exist before the file sink opens norvono-.json, which rolls daily as
+        // norvono-YYYYMMDD.json (the name `logs` looks for) and keeps 7 files of at most 1 GiB each.
         Directory.CreateDirectory(Path.Combine(appDataPath, "logs"));
 
         // Check if OpenTelemetry is enabled
@@ -60,8 +60,8 @@ internal class Program
             .WriteTo.Console(
                 outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
             .WriteTo.File(
-                new CompactJsonFormatter(),
-                Path.Combine(appDataPath, "logs", "log-.json"),
+                new RenderedCompactJsonFormatter(),
+                Path.Combine(appDataPath, "logs", "norvono-.json"),
                 rollingInterval: RollingInterval.Day,
                 retainedFileCountLimit: 7,
                 fileSizeLimitBytes: 1_073_741_824);
@@ -103,14 +103,16 @@ internal class Program
                           .Enrich.WithProcessId()
                           .Enrich.WithThreadId()
                           .Enrich.WithProperty("Application", "norvono-windows")
+                          .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
+                          .MinimumLevel.Override("System.Net.Http", Serilog.Events.LogEventLevel.Warning)
                           .MinimumLevel.Override("System.CommandLine", Serilog.Events.LogEventLevel.Warning)
                           .MinimumLevel.Override("NATS", Serilog.Events.LogEventLevel.Warning)
                           .WriteTo.Console(
                               outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}");
 
                     config.WriteTo.File(
-                        new CompactJsonFormatter(),
-                        Path.Combine(appDataPath, "logs", "log-.json"),
+                        new RenderedCompactJsonFormatter(),
+                        Path.Combine(appDataPath, "logs", "norvono-.json"),
                         rollingInterval: RollingInterval.Day,
                         retainedFileCountLimit: 7,
                         fileSizeLimitBytes: 1_073_741_824);
@@ -190,7 +192,7 @@ internal class Program
                         // both executables must be installed side by side.
                         var appPath = Path.Combine(
                             Path.GetDirectoryName(Process.GetCurrentProcess().MainModule!.FileName)!,
-                            "NorvoNoUI.exe");
+                            "NorvoNo.UI.exe");
                         var logger = sp.GetRequiredService<ILogger<WindowsAutoStartService>>();
                         return new WindowsAutoStartService(detector, appPath, logger);
                     });
@@ -237,13 +239,13 @@ internal class Program
                             hasher: sp.GetRequiredService<IFileHasher>(),
                             store: sp.GetRequiredService<ILocalStore>(),
                             conflictDetector: sp.GetRequiredService<ConflictDetector>(),
-                            httpClient: uploadHttpClient,
+                            storageHttpClient: uploadHttpClient,
                             logger: sp.GetRequiredService<ILogger<UploadPipeline>>(),
                             placeholderConverter: sp.GetService<IPlaceholderConverter>(),
-                            network: sp.GetService<INetworkMonitor>(),
-                            configNotifier: sp.GetService<IConfigChangeNotifier>(),
+                            networkMonitor: sp.GetService<INetworkMonitor>(),
+                            configChangeNotifier: sp.GetService<IConfigChangeNotifier>(),
                             eventBus: sp.GetService<ISyncEventBus>(),
-                            maxConcurrentUploads: config.MaxConcurrentUploads);
+                            initialMaxConcurrent: config.MaxConcurrentUploads);
                     });
                     // Binds the "Storage" section lazily, so CallbackDispatcher sees the
                     // configuration values when options are first read.
@@ -252,8 +254,8 @@ internal class Program
                         cldApi: sp.GetRequiredService<ICldApiClient>(),
                         logger: sp.GetRequiredService<ILogger<CallbackDispatcher>>(),
                         hasher: sp.GetRequiredService<IFileHasher>(),
-                        queue: sp.GetRequiredService<IUploadQueue>(),
-                        options: sp.GetRequiredService<IOptions<StorageOptions>>()));
+                        uploadQueue: sp.GetRequiredService<IUploadQueue>(),
+                        storageOptions: sp.GetRequiredService<IOptions<StorageOptions>>()));
                     // Reliable-sync infrastructure.
                     services.AddSingleton<ReliableSyncOptions>(_ => new ReliableSyncOptions
                     {
@@ -272,11 +274,11 @@ internal class Program
                         api: sp.GetRequiredService<IEvmetoApi>(),
                         store: sp.GetRequiredService<ILocalStore>(),
                         cldApi: sp.GetRequiredService<ICldApiClient>(),
-                        callbackDispatcher: sp.GetRequiredService<CallbackDispatcher>(),
-                        pathItemIdMapper: sp.GetRequiredService<PathItemIdMapper>(),
-                        registry: sp.GetRequiredService<SyncRootRegistry>(),
+                        dispatcher: sp.GetRequiredService<CallbackDispatcher>(),
+                        mapper: sp.GetRequiredService<PathItemIdMapper>(),
+                        syncRootRegistry: sp.GetRequiredService<SyncRootRegistry>(),
                         logger: sp.GetRequiredService<ILogger<SyncEngine>>(),
-                        reliableSync: sp.GetRequiredService<ReliableSyncCoordinator>(),
+                        coordinator: sp.GetRequiredService<ReliableSyncCoordinator>(),
                         httpClientFactory: sp.GetRequiredService<IHttpClientFactory>(),
                         placeholderConverter: sp.GetService<IPlaceholderConverter>(),
                         loggerFactory: sp.GetService<ILoggerFactory>(),

@@ -380,7 +380,8 @@ public static class CommandBuilder
             var configService = services.GetRequiredService<IConfigService>();
             var config = await configService.GetConfigAsync(ct);
             var natsOpts = services.GetRequiredService<IOptions<NatsOptions>>();
-            Console.WriteLine("API URL          : " + config.ApiBaseUrl);
+            // The URL the API client calls, which is what the reachability check below tests.
+            Console.WriteLine("API URL          : " + services.GetRequiredService<IOptions<EvmetoApiOptions>>().Value.BaseUrl);
             Console.WriteLine("NATS URL (eff.)  : " + natsOpts.Value.Url);
             Console.WriteLine("Sync root base   : " + config.SyncRootBasePath);
             Console.WriteLine($"Provider ID      : {config.ProviderId}");
@@ -526,15 +527,15 @@ public static class CommandBuilder
             // The filter runs in a fixed order. It skips blank lines, silently drops lines that
             // are not valid JSON, keeps entries at or above the minimum rank, and only then takes
             // the last "tail" entries. So "--tail 50 --level Error" shows the 50 newest errors,
-            // not the errors among the 50 newest lines. An entry with no "@l" property is always
-            // kept, because its level is unknown. Plain-text ".log" files parse to nothing and
-            // show zero entries.
+            // not the errors among the 50 newest lines. An entry with no "@l" property is an
+            // Information entry (the compact JSON format omits that level). Plain-text ".log"
+            // files parse to nothing and show zero entries.
             var lines = (await File.ReadAllLinesAsync(logFile, ct))
                 .Where(l => !string.IsNullOrWhiteSpace(l))
                 .Select(l => { try { return System.Text.Json.JsonDocument.Parse(l); } catch { return null; } })
                 .Where(j => j is not null)
-                .Where(j => !j!.RootElement.TryGetProperty("@l", out var lvlEl) ||
-                            Rank(lvlEl.GetString() ?? "Information") >= Rank(minLevel))
+                .Where(j => Rank(j!.RootElement.TryGetProperty("@l", out var lvlEl)
+                                ? lvlEl.GetString() ?? "Information" : "Information") >= Rank(minLevel))
                 .TakeLast(tail)
                 .ToList();
 
@@ -542,8 +543,8 @@ public static class CommandBuilder
             {
                 var ts = doc!.RootElement.TryGetProperty("@t", out var t) ? t.GetString() : "";
                 var msg = doc.RootElement.TryGetProperty("@m", out var m) ? m.GetString() : "";
-                // A missing or null "@l" is treated as Information for display. This matches the
-                // filter above, which keeps entries that have no level.
+                // A missing or null "@l" is treated as Information for display, as in the filter
+                // above.
                 var lvl = doc.RootElement.TryGetProperty("@l", out var l) ? l.GetString() ?? "INF" : "INF";
                 var ex = doc.RootElement.TryGetProperty("@x", out var x) ? x.GetString() : null;
 

@@ -308,8 +308,9 @@ public sealed class OnboardingService : IOnboardingService
     /// <inheritdoc />
     public async Task<OnboardingStatus> GetStatusAsync(CancellationToken ct = default)
     {
-        // Check if initialized
-        if (!await _config.IsInitializedAsync(ct).ConfigureAwait(false))
+        // Signed in means a credential is stored (login does not write the configuration, so
+        // whether a configuration exists cannot tell).
+        if (await _credentials.GetApiKeyAsync(ICredentialStore.DefaultApiKeyId, ct).ConfigureAwait(false) is null)
         {
             return new OnboardingStatus(false, 0, Array.Empty<TeamStatus>());
         }
