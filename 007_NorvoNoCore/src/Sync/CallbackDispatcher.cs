@@ -674,7 +674,7 @@ public sealed class CallbackDispatcher : IAsyncDisposable
             return;
         }
 
-        var targetName = Path.GetFileName(targetPath);
+        var targetName = Path.GetFileName(SyncPathHelper.ToLocalPath(context.LocalPath, targetPath));
         var targetParentRelative = SyncPathHelper.GetParentRelativePath(targetPath);
         var targetParentId = string.IsNullOrEmpty(targetParentRelative)
             ? null
@@ -683,10 +683,13 @@ public sealed class CallbackDispatcher : IAsyncDisposable
 
         var siblings = await context.Store.ListChildrenAsync(
             context.TeamId, targetParentId, ct).ConfigureAwait(false);
-        // A sibling with the same name counts as a collision unless it is the item being renamed.
-        // This lets a case-only rename of the same path through.
+        // A sibling with the same name counts as a collision unless it is the item being renamed,
+        // known by its identity or its path. This lets a case-only rename of the same path through,
+        // and a rename the engine made itself after a server change, already in the stored state.
+        var renamedItemId = context.Mapper.ParseItemId(info.FileIdentity);
         var collision = siblings.Any(s =>
             string.Equals(s.WindowsName, targetName, StringComparison.OrdinalIgnoreCase) &&
+            s.ItemId != renamedItemId &&
             !string.Equals(s.RelativePath, sourcePath, StringComparison.OrdinalIgnoreCase));
         if (collision)
         {
@@ -726,10 +729,12 @@ public sealed class CallbackDispatcher : IAsyncDisposable
         }
 
         var localState = await context.Store.GetFileStateAsync(itemId, ct).ConfigureAwait(false);
-        if (localState is null) return;
+        // A stored state already at the target is a rename the engine made itself to follow the
+        // server, so there is nothing to tell the server.
+        if (localState is null || localState.RelativePath == targetPath) return;
 
-        var sourceName = Path.GetFileName(sourcePath);
-        var targetName = Path.GetFileName(targetPath);
+        var sourceName = Path.GetFileName(SyncPathHelper.ToLocalPath(context.LocalPath, sourcePath));
+        var targetName = Path.GetFileName(SyncPathHelper.ToLocalPath(context.LocalPath, targetPath));
         var sourceParentRel = SyncPathHelper.GetParentRelativePath(sourcePath);
         var targetParentRel = SyncPathHelper.GetParentRelativePath(targetPath);
         // Name changes are compared case-sensitively, so a case-only rename still patches the
@@ -805,7 +810,7 @@ public sealed class CallbackDispatcher : IAsyncDisposable
         }
 
         var relativePath = closeParams.RelativePath;
-        var fullPath = Path.Combine(context.LocalPath, relativePath);
+        var fullPath = SyncPathHelper.ToLocalPath(context.LocalPath, relativePath);
 
         if (!File.Exists(fullPath))
         {

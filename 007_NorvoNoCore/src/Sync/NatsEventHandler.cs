@@ -163,6 +163,9 @@ public sealed class NatsEventHandler
         string windowsName, string syncRootPath, CancellationToken ct)
     {
         _logger.LogDebug("NatsEventHandler UPDATE: {ItemId} ({NameHash})", item.Id, TelemetryPii.HashFileName(item.Name));
+        // The item's place on disk follows its folders' current names: a stored path stays as it
+        // was when a folder above it is renamed or moved.
+        existing = existing with { RelativePath = (await _mapper.BuildRelativePathAsync(item.Id, teamId, _store, ct).ConfigureAwait(false))! };
 
         // If server SHA256 changed and we have a hydrated local copy, dehydrate
         var sha256Changed = item.Sha256 is not null &&
@@ -249,7 +252,8 @@ public sealed class NatsEventHandler
         var syncRootPath = _syncRoots.GetLocalPath(teamId);
         if (syncRootPath is not null)
         {
-            var fullPath = SyncPathHelper.ToLocalPath(syncRootPath, existing.RelativePath);
+            var fullPath = SyncPathHelper.ToLocalPath(syncRootPath,
+                (await _mapper.BuildRelativePathAsync(itemId, teamId, _store, ct).ConfigureAwait(false))!);
             try
             {
                 // Directory.Delete with recursive false throws on a non-empty folder; that is

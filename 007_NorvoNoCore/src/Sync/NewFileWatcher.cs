@@ -359,6 +359,8 @@ public sealed class NewFileWatcher : IAsyncDisposable
         try
         {
             var windowsName = Path.GetFileName(fullPath);
+            // The folder the file was dropped into is the parent it is uploaded under.
+            var parentRelativePath = SyncPathHelper.GetParentRelativePath(Path.GetRelativePath(_syncRootPath, fullPath));
             var contentType = Storage.StorageCliOperations.DetectContentType(fullPath);
             // Size stays 0 if the file cannot be read at this point; the job is still queued.
             long fileSize = 0;
@@ -368,7 +370,9 @@ public sealed class NewFileWatcher : IAsyncDisposable
                 Id: 0,
                 ItemId: null,
                 TeamId: _teamId,
-                ParentItemId: null,
+                ParentItemId: string.IsNullOrEmpty(parentRelativePath)
+                    ? null
+                    : await new PathItemIdMapper().GetItemIdFromPathAsync(_teamId, parentRelativePath, _store, ct).ConfigureAwait(false),
                 LocalPath: fullPath,
                 OriginalName: windowsName,
                 ContentType: contentType,

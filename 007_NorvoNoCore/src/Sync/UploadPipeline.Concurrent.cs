@@ -18,7 +18,7 @@ public sealed partial class UploadPipeline
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Shutdown: the job stays in the queue in its current state.
+            // Shutdown: the job is back in the queue as pending.
         }
         catch (Exception ex)
         {

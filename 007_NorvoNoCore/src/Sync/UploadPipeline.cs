@@ -202,6 +202,13 @@ public sealed partial class UploadPipeline : IDisposable
             _eventBus?.PublishUploadFailed(new UploadFailedEventArgs(job.Id, job.TeamId, job.OriginalName, "Request timed out", isPermanent: false, job.Attempts + 1));
             return true;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // Stopped mid-upload: the job goes back to pending, counted as an attempt, so the next
+            // start uploads it again.
+            await _queue.MarkFailedAsync(job.Id, "Stopped before the upload finished", CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Upload failed permanently job={JobId}", job.Id);

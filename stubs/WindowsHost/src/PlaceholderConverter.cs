@@ -54,10 +54,12 @@ public sealed class PlaceholderConverter : IPlaceholderConverter
             {
                 using (new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
-                    Placeholder.SetIdentity(filePath, identity);
+                    // The identity comes last: it makes the file a placeholder, and a watcher that
+                    // sees one must find it in sync already, not as content written since.
                     Placeholder.SetHydrated(filePath, true);
                     Placeholder.SetPinState(filePath, nameof(PlaceholderPinState.Unspecified));
                     Placeholder.MarkInSync(filePath);
+                    Placeholder.SetIdentity(filePath, identity);
                 }
                 _logger.LogInformation(
                     "PlaceholderConverter: converted {PathHash} to placeholder (identity={NewId}, attempt={Attempt})",

@@ -181,10 +181,11 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
                     Placeholder.SetHydrated(fullPath, p.Size == 0);
                     Placeholder.SetPinState(fullPath, nameof(PlaceholderPinState.Unspecified));
                 }
-                Placeholder.SetIdentity(fullPath, identity);
                 File.SetLastWriteTimeUtc(fullPath, p.ServerUpdated.UtcDateTime);
                 File.SetLastAccessTimeUtc(fullPath, p.ServerUpdated.UtcDateTime);
                 Placeholder.MarkInSync(fullPath);
+                // Last, so a watcher that sees a placeholder finds it in sync already.
+                Placeholder.SetIdentity(fullPath, identity);
                 created++;
 
                 if (ConnectionOf(fullPath) is { } connection)
