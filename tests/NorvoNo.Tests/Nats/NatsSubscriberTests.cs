@@ -23,30 +23,38 @@ public class NatsSubscriberTests : IClassFixture<StandInServers>
         var logger = new WarningCounter();
         await using var subscriber = await StartAsync(events, logger);
 
-        // A malformed payload on the team's subject is logged and skipped.
-        await using (var raw = new NatsConnection(new NatsOpts { Url = _servers.NatsUrl! }))
+        // The subscription goes live shortly after StartAsync returns: the first change is repeated until seen.
+        var api = _servers.CreateApi();
+        NatsItemEvent? evt = null;
+        for (var attempt = 0; evt is null && attempt < 30; attempt++)
         {
-            await raw.PublishAsync($"evmeto.db.items.INSERT.team.{StandInServers.PersonalTeamId}.file", Encoding.UTF8.GetBytes("{not json"));
+            await api.PatchItemTitleAsync(StandInServers.ReadmeId, "notes.txt");
+            using var wait = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+            try { evt = await events.Reader.ReadAsync(wait.Token); } catch (OperationCanceledException) { }
         }
 
-        var api = _servers.CreateApi();
-        await api.PatchItemTitleAsync(StandInServers.ReadmeId, "notes.txt");
-
-        var evt = await ReadAsync(events);
+        Assert.NotNull(evt);
         Assert.Equal("UPDATE", evt.EventType);
         Assert.Equal(StandInServers.ReadmeId, evt.Record.Id);
         Assert.Equal("notes.txt", evt.Record.Name);
         Assert.Equal(StandInServers.DocumentsId, evt.Record.ParentId);
-        Assert.True(logger.Warnings > 0);
+
+        // A malformed payload on the team's subject is logged and skipped; the next change still arrives.
+        await using (var raw = new NatsConnection(new NatsOpts { Url = _servers.NatsUrl! }))
+        {
+            await raw.PublishAsync($"evmeto.db.items.INSERT.team.{StandInServers.PersonalTeamId}.file", Encoding.UTF8.GetBytes("{not json"));
+            await raw.PingAsync(); // the server has routed it before any later change
+        }
 
         var newId = await _servers.UploadFileAsync(StandInServers.PersonalTeamId, StandInServers.ReportsId, "q1.csv", Encoding.UTF8.GetBytes("a,b\n"));
-        evt = await ReadAsync(events);
+        evt = await ReadAsync(events, newId);
         Assert.Equal("INSERT", evt.EventType);
         Assert.Equal(newId, evt.Record.Id);
         Assert.Equal(4, evt.Record.Size);
+        Assert.True(logger.Warnings > 0);
 
         await api.DeleteItemAsync(newId);
-        evt = await ReadAsync(events);
+        evt = await ReadAsync(events, newId);
         Assert.Equal(newId, evt.Record.Id);
         Assert.True(evt.Record.IsDeleted);
     }
@@ -57,14 +65,17 @@ public class NatsSubscriberTests : IClassFixture<StandInServers>
         await credentials.SetApiKeyAsync(ICredentialStore.DefaultApiKeyId, StandInServers.ApiKey);
         var subscriber = new NatsSubscriber(Options.Create(new NatsOptions { Url = _servers.NatsUrl! }), credentials, logger);
         await subscriber.StartAsync(StandInServers.PersonalTeamId, (e, ct) => events.Writer.WriteAsync(e, ct).AsTask());
-        await Task.Delay(500); // let the subscription reach the server
         return subscriber;
     }
 
-    private static async Task<NatsItemEvent> ReadAsync(Channel<NatsItemEvent> events)
+    private static async Task<NatsItemEvent> ReadAsync(Channel<NatsItemEvent> events, string itemId)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-        return await events.Reader.ReadAsync(timeout.Token);
+        while (true)
+        {
+            var evt = await events.Reader.ReadAsync(timeout.Token);
+            if (evt.Record.Id == itemId) return evt;
+        }
     }
 
     private sealed class WarningCounter : ILogger<NatsSubscriber>
