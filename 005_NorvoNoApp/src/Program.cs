@@ -188,7 +188,7 @@ internal class Program
                     services.AddSingleton<IAutoStartService>(sp =>
                     {
                         var detector = sp.GetRequiredService<IPackageDetector>();
-                        // The auto-start target is NorvoNoUI.exe in this process's own folder, so
+                        // The auto-start target is NorvoNo.UI.exe in this process's own folder, so
                         // both executables must be installed side by side.
                         var appPath = Path.Combine(
                             Path.GetDirectoryName(Process.GetCurrentProcess().MainModule!.FileName)!,
