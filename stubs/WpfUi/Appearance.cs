@@ -1,7 +1,7 @@
 // Stands in for WPF-UI (Wpf.Ui.Appearance), which is not served here. It keeps only what the tray
 // app calls at start: an accent colour, a light or dark theme (Unknown follows the Windows app
-// theme), and the theme brushes the views look up by key. Window backdrops (Mica and the like) are
-// recorded but not drawn: no window of the app is a WPF-UI window.
+// theme), and the theme brushes the views look up by key. Window backdrops (Mica) are not drawn: no window of the
+// app is a WPF-UI window.
 using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
@@ -13,7 +13,6 @@ public enum ApplicationTheme
     Unknown,
     Dark,
     Light,
-    HighContrast,
 }
 
 public static class ApplicationAccentColorManager
@@ -66,9 +65,6 @@ public static class ApplicationThemeManager
     /// <summary>The theme last applied, after Unknown is resolved to the Windows app theme.</summary>
     public static ApplicationTheme Current { get; private set; } = ApplicationTheme.Light;
 
-    /// <summary>The backdrop last asked for; recorded only.</summary>
-    public static Controls.WindowBackdropType Backdrop { get; private set; } = Controls.WindowBackdropType.None;
-
     /// <summary>
     /// Applies the theme to every <see cref="Markup.ThemesDictionary"/> merged into the application
     /// resources, and, with <paramref name="updateAccent"/>, derives the accent brush for it again.
@@ -79,7 +75,6 @@ public static class ApplicationThemeManager
         bool updateAccent = true)
     {
         Current = Resolve(applicationTheme);
-        Backdrop = backgroundEffect;
 
         var resources = Application.Current?.Resources;
         if (resources is not null)

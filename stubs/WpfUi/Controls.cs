@@ -4,9 +4,5 @@ namespace Wpf.Ui.Controls;
 
 public enum WindowBackdropType
 {
-    None,
-    Auto,
     Mica,
-    Acrylic,
-    Tabbed,
 }

@@ -954,13 +954,13 @@ public sealed class CallbackDispatcher : IAsyncDisposable
                 context.TeamId, relativePath, context.Store, ct).ConfigureAwait(false);
         }
 
-        // First guard: any upload for the item that has not finished, including deferred ones,
+        // First guard: any upload for the item that has not finished, waiting or under way,
         // blocks dehydration. This keeps unsent local edits on disk.
         if (itemId is not null && _uploadQueue is not null)
         {
             var pending = await _uploadQueue.GetPendingAsync(ct).ConfigureAwait(false);
             var hasPending = pending.Any(j => j.ItemId == itemId &&
-                j.State is UploadJobState.Pending or UploadJobState.InFlight or UploadJobState.DeferredOffline or UploadJobState.DeferredMetered);
+                j.State is UploadJobState.Pending or UploadJobState.Hashing or UploadJobState.Uploading or UploadJobState.Confirming);
             if (hasPending)
             {
                 _logger.LogWarning(

@@ -26,4 +26,4 @@ public interface IUploadQueue
 /// A job moves Pending, Hashing, Uploading, Confirming, then Done; Failed can follow any of the
 /// active steps.
 /// </summary>
-public enum UploadJobState { Pending, Hashing, Uploading, Confirming, Done, Failed, InFlight, DeferredOffline, DeferredMetered }
+public enum UploadJobState { Pending, Hashing, Uploading, Confirming, Done, Failed }

@@ -108,8 +108,7 @@ public sealed class NatsEventHandler
             ? windowsName
             : parentRelPath + "\\" + windowsName;
 
-        // Relative paths are backslash-joined, so Path.Combine with the root yields the parent
-        // folder on Windows.
+        // Relative paths are backslash-joined; ToLocalPath maps them onto the root.
         var parentAbsPath = string.IsNullOrEmpty(parentRelPath)
             ? syncRootPath
             : SyncPathHelper.ToLocalPath(syncRootPath, parentRelPath);

@@ -16,9 +16,6 @@ internal static partial class Xattr
     [LibraryImport("libc", EntryPoint = "getxattr", SetLastError = true, StringMarshalling = StringMarshalling.Utf8)]
     private static partial nint GetXattr(string path, string name, byte[]? value, nuint size);
 
-    [LibraryImport("libc", EntryPoint = "removexattr", SetLastError = true, StringMarshalling = StringMarshalling.Utf8)]
-    private static partial int RemoveXattr(string path, string name);
-
     public static void Set(string path, string name, byte[] value)
     {
         if (SetXattr(path, name, value, (nuint)value.Length, 0) != 0)
@@ -56,10 +53,4 @@ internal static partial class Xattr
 
     public static string? GetString(string path, string name) =>
         Get(path, name) is { } bytes ? System.Text.Encoding.UTF8.GetString(bytes) : null;
-
-    public static void Remove(string path, string name)
-    {
-        if (RemoveXattr(path, name) != 0 && Marshal.GetLastPInvokeError() != ENODATA)
-            throw new IOException($"removexattr {name} failed: {new Win32Exception(Marshal.GetLastPInvokeError()).Message}");
-    }
 }

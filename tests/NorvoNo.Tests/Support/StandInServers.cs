@@ -13,11 +13,10 @@ namespace NorvoNo.Tests.Support;
 
 /// <summary>
 /// The stand-in Evmeto server (built with the tests) and a nats-server, started on free loopback
-/// ports with fresh state from <see cref="Seed"/>, stopped on dispose. Use as a class fixture, or
-/// <c>await using var s = new StandInServers { ... }; await s.InitializeAsync();</c>.
+/// ports with fresh state from <see cref="DefaultSeed"/>, stopped on dispose. Use as a class fixture.
 /// Needs stubs/setup.sh to have run (nats-server, trusted localhost certificate).
 /// </summary>
-public sealed class StandInServers : IAsyncLifetime, IAsyncDisposable
+public sealed class StandInServers : IAsyncLifetime
 {
     public const string ApiKey = "ek_test_owner";
     public const string PersonalTeamId = "team-personal";
@@ -49,11 +48,6 @@ public sealed class StandInServers : IAsyncLifetime, IAsyncDisposable
         }
         """;
 
-    /// <summary>The seed file's text (teams, items, API keys; the first key's owner is who browser sign-in approves).</summary>
-    public string Seed { get; init; } = DefaultSeed;
-    public int AccessTokenLifetimeSeconds { get; init; } = 3600;
-    public bool StartNats { get; init; } = true;
-
     public string ApiBaseUrl { get; private set; } = "";
     public string? NatsUrl { get; private set; }
     /// <summary>A scratch folder removed on dispose (the seed lives here; tests may use it too).</summary>
@@ -81,25 +75,21 @@ public sealed class StandInServers : IAsyncLifetime, IAsyncDisposable
 
     public async Task InitializeAsync()
     {
-        if (StartNats)
+        var natsPort = FreePort();
+        Start("nats-server", $"-a 127.0.0.1 -p {natsPort}");
+        NatsUrl = $"nats://127.0.0.1:{natsPort}";
+        await WaitUntilAsync(async () =>
         {
-            var natsPort = FreePort();
-            Start("nats-server", $"-a 127.0.0.1 -p {natsPort}");
-            NatsUrl = $"nats://127.0.0.1:{natsPort}";
-            await WaitUntilAsync(async () =>
-            {
-                using var tcp = new TcpClient();
-                await tcp.ConnectAsync(IPAddress.Loopback, natsPort);
-                return true;
-            }, "nats-server");
-        }
+            using var tcp = new TcpClient();
+            await tcp.ConnectAsync(IPAddress.Loopback, natsPort);
+            return true;
+        }, "nats-server");
 
         var seedPath = Path.Combine(TempDir, "seed.json");
-        await File.WriteAllTextAsync(seedPath, Seed);
+        await File.WriteAllTextAsync(seedPath, DefaultSeed);
         var port = FreePort();
         var args = $"\"{Path.Combine(AppContext.BaseDirectory, "EvmetoServer.dll")}\" --Seed \"{seedPath}\" --Port {port}"
-            + $" --Admin:Key {_adminKey} --Auth:AccessTokenLifetimeSeconds {AccessTokenLifetimeSeconds}"
-            + (NatsUrl is null ? "" : $" --Nats:Url {NatsUrl}");
+            + $" --Admin:Key {_adminKey} --Nats:Url {NatsUrl}";
         Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", args);
         ApiBaseUrl = $"https://localhost:{port}";
         await WaitUntilAsync(async () => (await _http.GetAsync(ApiBaseUrl + "/health")).IsSuccessStatusCode, "EvmetoServer");
@@ -143,8 +133,6 @@ public sealed class StandInServers : IAsyncLifetime, IAsyncDisposable
     }
 
     public Task DisposeAsync() => StopAsync();
-
-    async ValueTask IAsyncDisposable.DisposeAsync() => await StopAsync();
 
     private Task StopAsync()
     {
