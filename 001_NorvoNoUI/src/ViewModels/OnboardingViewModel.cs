@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using NorvoNo.Api.Exceptions;
 using NorvoNo.Core.Auth;
 using NorvoNo.Core.Models;
 using NorvoNo.Core.Onboarding;
@@ -163,12 +164,12 @@ public sealed partial class OnboardingViewModel : ObservableObject
             ApiKey = string.Empty;
             CurrentStep = OnboardingStep.ChooseTeams;
         }
-        catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        catch (EvmetoAuthException)
         {
             _logger.LogWarning("Sign in failed: invalid API key");
             SignInError = "Invalid API key. Please check and try again.";
         }
-        catch (HttpRequestException ex)
+        catch (EvmetoNetworkException ex)
         {
             _logger.LogWarning(ex, "Sign in failed: network error");
             SignInError = $"Could not connect to {ServerUrl}. Check your connection.";

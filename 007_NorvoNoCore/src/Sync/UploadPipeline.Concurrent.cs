@@ -18,7 +18,7 @@ public sealed partial class UploadPipeline
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Shutdown: the job is back in the queue as pending.
+            // Shutdown: the job is back in the queue as pending, or failed if that was its last attempt.
         }
         catch (Exception ex)
         {

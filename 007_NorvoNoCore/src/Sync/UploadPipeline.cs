@@ -204,8 +204,8 @@ public sealed partial class UploadPipeline : IDisposable
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Stopped mid-upload: the job goes back to pending, counted as an attempt, so the next
-            // start uploads it again.
+            // Stopped mid-upload: counted as an attempt, the job goes back to pending so the next
+            // start uploads it again, or stays failed if that was its last attempt.
             await _queue.MarkFailedAsync(job.Id, "Stopped before the upload finished", CancellationToken.None).ConfigureAwait(false);
             throw;
         }
@@ -309,8 +309,8 @@ public sealed partial class UploadPipeline : IDisposable
     private bool ShouldPauseForNetwork()
     {
         if (_networkMonitor is null) return false;
-        // Before any config event has arrived, _latestConfig is null and only Offline pauses
-        // uploads. A metered or non-WiFi connection is allowed through.
+        // Until a config arrives (the hosted service hands on the stored one at start), only
+        // Offline pauses uploads; a metered or non-WiFi connection is allowed through.
         var cfg = _latestConfig;
         var status = _networkMonitor.CurrentStatus;
         var isWiFi = _networkMonitor.IsWiFi;

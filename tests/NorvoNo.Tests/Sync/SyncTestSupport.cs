@@ -19,11 +19,13 @@ public abstract class SyncTestBase : IAsyncLifetime
         _sp = new ServiceCollection().AddLogging().AddEvmetoLocalStore(Path.Combine(_dir, "state.db")).BuildServiceProvider();
         Store = _sp.GetRequiredService<ILocalStore>();
         Queue = _sp.GetRequiredService<IUploadQueue>();
+        Config = _sp.GetRequiredService<IConfigService>();
     }
 
     protected string Root { get; }
     protected ILocalStore Store { get; }
     protected IUploadQueue Queue { get; }
+    protected IConfigService Config { get; }
     protected FakeEvmetoApi Api { get; } = new();
 
     protected static Item Folder(string id, string? parent, string name, DateTimeOffset? deleted = null) =>

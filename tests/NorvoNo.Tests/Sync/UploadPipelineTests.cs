@@ -3,8 +3,11 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using NorvoNo.Core.Abstractions;
+using NorvoNo.Core.Configuration;
 using NorvoNo.Core.Events;
 using NorvoNo.Core.Models;
+using NorvoNo.Core.Network;
+using NorvoNo.Core.Services;
 using NorvoNo.Core.Sync;
 using NorvoNo.Core.Testing;
 
@@ -16,8 +19,9 @@ public sealed class UploadPipelineTests : SyncTestBase
     private readonly FakePlaceholderConverter _converter = new();
     private readonly SyncEventBus _bus = new();
 
-    private UploadPipeline Pipeline() => new(Api, Queue, new StreamingFileHasher(), Store, new ConflictDetector(),
-        new HttpClient(_storage), NullLogger<UploadPipeline>.Instance, _converter, eventBus: _bus);
+    private UploadPipeline Pipeline(IConfigChangeNotifier? notifier = null) => new(Api, Queue, new StreamingFileHasher(), Store,
+        new ConflictDetector(), new HttpClient(_storage), NullLogger<UploadPipeline>.Instance, _converter,
+        notifier is null ? null : StubNetworkMonitor.Instance, notifier, _bus);
 
     private async Task<(string Path, string Sha)> Enqueue(string relative, string content, string? itemId = null, string? parentId = null)
     {
@@ -98,6 +102,32 @@ public sealed class UploadPipelineTests : SyncTestBase
 
         Assert.True(Assert.Single(failures).IsPermanent);
         Assert.Equal("name rejected", (await Queue.GetPendingAsync()).Single(j => j.OriginalName == "b.txt").LastError);
+    }
+
+    [Fact]
+    public async Task A_stored_wifi_only_policy_holds_uploads_from_start_on_a_network_that_is_not_wifi()
+    {
+        var stored = await Config.GetConfigAsync() with { SyncOnWiFiOnly = true };
+        await Config.SaveConfigAsync(stored);
+        var notifier = new ConfigChangeNotifier();
+        var service = new UploadPipelineHostedService(Pipeline(notifier), Config, notifier,
+            NullLogger<UploadPipelineHostedService>.Instance);
+        await Enqueue("held.txt", "held");
+
+        await service.StartAsync(default);
+        try
+        {
+            await Task.Delay(1000);
+            Assert.Empty(_storage.Requests);
+
+            notifier.NotifyChanged(stored with { SyncOnWiFiOnly = false });
+            for (var waited = 0; _storage.Requests.Count == 0 && waited < 100; waited++) await Task.Delay(100);
+            Assert.Single(_storage.Requests);
+        }
+        finally
+        {
+            await service.StopAsync(default);
+        }
     }
 
     private sealed class StorageEndpoint : HttpMessageHandler
