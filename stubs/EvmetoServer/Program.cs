@@ -2,8 +2,7 @@
 // NorvoNo on a machine without the real service. State is in memory, seeded at start.
 //
 // Run:  dotnet EvmetoServer.dll --Seed <seed.json> [--Port 5443] [--Nats:Url nats://127.0.0.1:4222]
-//       [--Tls:PfxPath /etc/evmeto-stub/localhost.pfx] [--Auth:AccessTokenLifetimeSeconds 3600]
-//       [--Admin:Key <secret>]
+//       [--Tls:PfxPath /etc/evmeto-stub/localhost.pfx] [--Admin:Key <secret>]
 // https only, on localhost, with the certificate stubs/setup.sh makes and trusts.
 //
 // Sign-in (OAuth2 authorization code + PKCE S256), relative to the server's base address:
@@ -45,14 +44,13 @@ builder.Services.AddHostedService<RealtimePublisher>();
 
 var port = config.GetValue("Port", 5443);
 var pfxPath = config["Tls:PfxPath"] ?? "/etc/evmeto-stub/localhost.pfx";
-var pfxPassword = config["Tls:PfxPassword"] ?? "";
 builder.WebHost.ConfigureKestrel(k =>
 {
     k.Limits.MaxRequestBodySize = null;
-    k.ListenLocalhost(port, l => l.UseHttps(pfxPath, pfxPassword));
+    k.ListenLocalhost(port, l => l.UseHttps(pfxPath, ""));
 });
 
-var tokenLifetime = TimeSpan.FromSeconds(config.GetValue("Auth:AccessTokenLifetimeSeconds", 3600));
+var tokenLifetime = TimeSpan.FromHours(1);
 var adminKey = config["Admin:Key"];
 var urlKey = RandomNumberGenerator.GetBytes(32);
 var faults = new ConcurrentQueue<(int Status, string Prefix)>();
@@ -368,8 +366,8 @@ app.Run();
 
 static bool IsSha256(string? s) => s is { Length: 64 } && s.All(Uri.IsHexDigit);
 
-internal sealed record UploadUrlBody(string Sha256, long Size, string? ContentType, string OriginalName, string? ParentId, bool PreferDirect);
-internal sealed record ConfirmBody(string Sha256, string OriginalName, string? ContentType, long Size, string? ParentId, string? TeamId, string? SourceType, string? Description);
+internal sealed record UploadUrlBody(string Sha256, long Size, string OriginalName, string? ParentId);
+internal sealed record ConfirmBody(string Sha256, string OriginalName, string? ContentType, long Size, string? ParentId, string? TeamId);
 internal sealed record ReplaceBody(string Sha256, long Size, string? ContentType);
 internal sealed record MoveBody(List<string>? Ids, string? TargetFolderId);
 internal sealed record PatchBody(string? Title);

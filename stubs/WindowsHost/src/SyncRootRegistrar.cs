@@ -1,7 +1,6 @@
 // Stands in for Windows: StorageProviderSyncRootManager's registrations are kept in a per-user
 // file (sync-roots.json in the application-data folder); there is no shell namespace, so no
 // CLSID is ever found or removed.
-using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using NorvoNo.Core.Abstractions;
 using NorvoNo.Core.Models;
@@ -30,8 +29,6 @@ public sealed class SyncRootRegistrar : ISyncRootRegistrar
 
         var appConfig = await _config.GetConfigAsync(ct).ConfigureAwait(false);
         var syncRootId = SyncRootIdBuilder.Build(appConfig, team.Id);
-        var context = JsonSerializer.Serialize(
-            new { teamId = team.Id, clientInstanceId = appConfig.ClientInstanceId, v = 1 });
 
         _logger.LogInformation("Registering sync root {SyncRootId} at {PathHash}",
             syncRootId, TelemetryPii.SanitizePath(localPath));
@@ -39,8 +36,7 @@ public sealed class SyncRootRegistrar : ISyncRootRegistrar
         using (UserFiles.Lock(SyncRoots.FileName))
         {
             var roots = SyncRoots.ReadAll();
-            roots[syncRootId] = new SyncRoots.Registration(
-                SyncRoots.Normalise(localPath), $"Evmeto - {team.Name}", context);
+            roots[syncRootId] = new SyncRoots.Registration(SyncRoots.Normalise(localPath));
             UserFiles.Write(SyncRoots.FileName, roots);
         }
 

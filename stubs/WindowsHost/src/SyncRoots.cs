@@ -6,7 +6,7 @@ internal static class SyncRoots
 {
     public const string FileName = "sync-roots.json";
 
-    public sealed record Registration(string Path, string DisplayName, string Context);
+    public sealed record Registration(string Path);
 
     public static Dictionary<string, Registration> ReadAll() => UserFiles.Read<Registration>(FileName);
 

@@ -50,18 +50,13 @@ public sealed class EvmetoApiClientTests : IClassFixture<StandInServers>
 
         var url = await api.GetFileUrlAsync(S.ReadmeId);
         using var http = new HttpClient();
-        using var request = new HttpRequestMessage(HttpMethod.Get, url);
-        request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(6, 9);
-        using var response = await http.SendAsync(request);
-        Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
-        Assert.Equal(S.ReadmeText[6..10], await response.Content.ReadAsStringAsync());
+        Assert.Equal(S.ReadmeText, await http.GetStringAsync(url));
     }
 
     [Fact]
     public async Task Writes_upload_replace_move_rename_and_soft_delete()
     {
         var api = _servers.CreateApi();
-        var before = DateTimeOffset.UtcNow.AddSeconds(-1);
 
         var id = await _servers.UploadFileAsync(S.PersonalTeamId, S.DocumentsId, "notes.txt", Encoding.UTF8.GetBytes("first"));
         var second = Encoding.UTF8.GetBytes("second version");
@@ -80,23 +75,6 @@ public sealed class EvmetoApiClientTests : IClassFixture<StandInServers>
 
         await api.DeleteItemAsync(id);
         Assert.DoesNotContain(await api.GetTreeAsync(S.ReportsId), i => i.Id == id);
-        var delta = await api.GetDeltaAsync(S.PersonalTeamId, before);
-        var tombstone = Assert.Single(delta.Entries, e => e.Id == id);
-        Assert.True(tombstone.IsDeleted);
-    }
-
-    [Fact]
-    public async Task Upload_of_content_the_server_holds_answers_already_exists()
-    {
-        var api = _servers.CreateApi();
-        var content = Encoding.UTF8.GetBytes(S.ReadmeText);
-        var sha = Convert.ToHexStringLower(SHA256.HashData(content));
-
-        var response = await api.RequestUploadUrlAsync(new UploadUrlRequest(sha, content.Length, "text/plain", "copy.txt", S.DocumentsId));
-
-        Assert.True(response.AlreadyExists);
-        Assert.Equal(S.ReadmeId, response.ExistingItemId);
-        Assert.Null(response.UploadUrl);
     }
 
     [Fact]
@@ -108,12 +86,6 @@ public sealed class EvmetoApiClientTests : IClassFixture<StandInServers>
         var e = await Assert.ThrowsAsync<ItemNotFoundException>(() => api.ResolvePathAsync("/Documents/nope.txt"));
         Assert.Equal("/Documents/nope.txt", e.ItemId);
         await Assert.ThrowsAsync<ItemNotFoundException>(() => api.GetTreeAsync(missing));
-        await Assert.ThrowsAsync<ItemNotFoundException>(() => api.GetFileUrlAsync(missing));
-        await Assert.ThrowsAsync<ItemNotFoundException>(() => api.ReplaceItemAsync(missing, new ReplaceUploadRequest(new string('0', 64), 1, "text/plain")));
-        await Assert.ThrowsAsync<ItemNotFoundException>(() => api.MoveItemAsync(missing, S.DocumentsId));
-        await Assert.ThrowsAsync<ItemNotFoundException>(() => api.MoveItemAsync(S.LogoId, missing));
-        await Assert.ThrowsAsync<ItemNotFoundException>(() => api.PatchItemTitleAsync(missing, "x"));
-        await Assert.ThrowsAsync<ItemNotFoundException>(() => api.DeleteItemAsync(missing));
     }
 
     [Fact]

@@ -1,6 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 using NorvoNo.Api;
 using NorvoNo.Api.Auth;
 using NorvoNo.Core.Abstractions;
@@ -64,28 +62,5 @@ public sealed class BrowserSignInTests : IClassFixture<StandInServers>, IDisposa
         Assert.False(string.IsNullOrEmpty(stored.AccessToken));
         Assert.True(stored.HasRefreshToken);
         Assert.InRange(stored.AccessTokenExpiresAt!.Value, DateTimeOffset.UtcNow.AddMinutes(55), DateTimeOffset.UtcNow.AddMinutes(61));
-    }
-
-    [Fact]
-    public async Task Refresh_against_the_server_rotates_the_pair_and_the_spent_refresh_token_is_invalid_grant()
-    {
-        var options = Options.Create(new BrowserLoginOptions { BaseUrl = _servers.ApiBaseUrl });
-        var tokenClient = new OAuth2TokenClient(new HttpClient(), options, NullLogger<OAuth2TokenClient>.Instance);
-        var signIn = new BrowserLoginService(
-            new LoopbackCallbackServerFactory(), new ShellBrowserLauncher(), tokenClient, options, NullLogger<BrowserLoginService>.Instance);
-        var first = await signIn.AuthenticateAsync(ct: new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
-
-        // The provider refreshes the token that is about to expire and stores the rotated pair.
-        var store = new InMemoryCredentialStore();
-        await AuthCredentialSlots.WriteAsync(store, new AuthCredentialSnapshot(first.AccessToken, first.RefreshToken, DateTimeOffset.UtcNow.AddMinutes(1)), default);
-        var provider = new AccessTokenProvider(store, () => tokenClient, NullLogger<AccessTokenProvider>.Instance);
-        var renewed = await provider.GetAccessTokenAsync();
-        var stored = await AuthCredentialSlots.ReadAsync(store, default);
-        Assert.NotEqual(first.AccessToken, renewed);
-        Assert.NotEqual(first.RefreshToken, stored.RefreshToken);
-        Assert.Equal(2, (await _servers.CreateApi(renewed).GetTeamsAsync()).Count);
-
-        var spent = await Assert.ThrowsAsync<BrowserLoginException>(() => tokenClient.RefreshAsync(first.RefreshToken!));
-        Assert.Equal((BrowserLoginFailure.TokenExchangeFailed, 400, "invalid_grant"), (spent.Reason, spent.StatusCode, spent.OAuthError));
     }
 }

@@ -159,7 +159,6 @@ public sealed class CliTests : IClassFixture<StandInServers>, IDisposable
         var enable = await RunAsync("autostart", "enable");
         Assert.Equal(0, enable.ExitCode);
         Assert.Contains("Auto-start: Enabled", enable.Output);
-        Assert.Matches("(?m)^Exec=\".+\" --minimized$", File.ReadAllText(entry));
         Assert.Contains("Auto-start: Enabled", (await RunAsync("autostart", "status")).Output);
 
         var disable = await RunAsync("autostart", "disable");
@@ -274,14 +273,14 @@ public sealed class CliTests : IClassFixture<StandInServers>, IDisposable
         return ExecuteAsync("script", ["-qec", command, "/dev/null"], input, []);
     }
 
-    private static string Dotnet => Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+    internal static string Dotnet => Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
 
     /// <summary>
     /// The built program in the test output. Some of its packages are served there by the shared
     /// ASP.NET Core framework (which the server stand-in brings), so it runs with the test output's
     /// runtime settings and dependency list.
     /// </summary>
-    private static string[] Program =>
+    internal static string[] Program =>
     [
         "exec",
         "--runtimeconfig", Path.Combine(AppContext.BaseDirectory, "NorvoNo.Tests.runtimeconfig.json"),

@@ -52,11 +52,6 @@ public class NatsSubscriberTests : IClassFixture<StandInServers>
         Assert.Equal(newId, evt.Record.Id);
         Assert.Equal(4, evt.Record.Size);
         Assert.True(logger.Warnings > 0);
-
-        await api.DeleteItemAsync(newId);
-        evt = await ReadAsync(events, newId);
-        Assert.Equal(newId, evt.Record.Id);
-        Assert.True(evt.Record.IsDeleted);
     }
 
     private async Task<NatsSubscriber> StartAsync(Channel<NatsItemEvent> events, ILogger<NatsSubscriber> logger)

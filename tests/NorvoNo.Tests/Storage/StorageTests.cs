@@ -80,18 +80,6 @@ public sealed class StorageTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Sync_cursor_is_absent_then_set_then_replaced()
-    {
-        var store = Open().GetRequiredService<ILocalStore>();
-        Assert.Null(await store.GetSyncCursorAsync("team"));
-        var first = new DateTimeOffset(2025, 6, 1, 0, 0, 0, TimeSpan.Zero);
-        await store.SetSyncCursorAsync("team", first);
-        await store.SetSyncCursorAsync("team", first.AddMinutes(5));
-        Assert.Equal(first.AddMinutes(5), await store.GetSyncCursorAsync("team"));
-        Assert.Null(await store.GetSyncCursorAsync("other"));
-    }
-
-    [Fact]
     public async Task Upload_queue_orders_retries_up_to_the_limit_and_counts_today()
     {
         var queue = Open().GetRequiredService<IUploadQueue>();

@@ -107,25 +107,25 @@ public sealed class StandInServers : IAsyncLifetime
             .GetRequiredService<IEvmetoApi>();
 
     /// <summary>Uploads <paramref name="content"/> as a new file, as another client would; returns its id.</summary>
-    public async Task<string> UploadFileAsync(string teamId, string? parentId, string name, byte[] content, string contentType = "application/octet-stream")
+    public async Task<string> UploadFileAsync(string teamId, string? parentId, string name, byte[] content)
     {
         var api = CreateApi();
         var sha = Convert.ToHexStringLower(SHA256.HashData(content));
-        var url = await api.RequestUploadUrlAsync(new UploadUrlRequest(sha, content.Length, contentType, name, parentId, true));
+        var url = await api.RequestUploadUrlAsync(new UploadUrlRequest(sha, content.Length, "application/octet-stream", name, parentId, true));
         if (!url.AlreadyExists)
         {
             using var put = await _http.PutAsync(url.UploadUrl, new ByteArrayContent(content));
             put.EnsureSuccessStatusCode();
         }
-        return await api.ConfirmUploadAsync(new ConfirmUploadRequest(sha, name, contentType, content.Length, parentId, teamId, "test"));
+        return await api.ConfirmUploadAsync(new ConfirmUploadRequest(sha, name, "application/octet-stream", content.Length, parentId, teamId, "test"));
     }
 
-    /// <summary>Makes the next <paramref name="count"/> requests whose path starts with <paramref name="pathPrefix"/> answer <paramref name="status"/>.</summary>
-    public async Task InjectFaultAsync(int status, int count = 1, string pathPrefix = "/")
+    /// <summary>Makes the next request whose path starts with <paramref name="pathPrefix"/> answer <paramref name="status"/>.</summary>
+    public async Task InjectFaultAsync(int status, string pathPrefix = "/")
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, ApiBaseUrl + "/admin/faults")
         {
-            Content = JsonContent.Create(new { status, count, pathPrefix }),
+            Content = JsonContent.Create(new { status, pathPrefix }),
         };
         request.Headers.Add("X-Admin-Key", _adminKey);
         using var response = await _http.SendAsync(request);
