@@ -24,7 +24,12 @@ internal static class Placeholder
 
     public static byte[] GetIdentity(string path) => Xattr.Get(path, IdentityAttr) ?? [];
 
-    public static void SetIdentity(string path, byte[] identity) => Xattr.Set(path, IdentityAttr, identity);
+    /// <summary>Writes the identity; a connected root's filter knows the placeholder by it from then on.</summary>
+    public static void SetIdentity(string path, byte[] identity)
+    {
+        Xattr.Set(path, IdentityAttr, identity);
+        CldApi.CldApiClient.Remember(path, identity);
+    }
 
     public static bool IsHydrated(string path) => Xattr.GetString(path, HydratedAttr) != "0";
 

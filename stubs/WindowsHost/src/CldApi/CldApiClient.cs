@@ -187,9 +187,6 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
                 // Last, so a watcher that sees a placeholder finds it in sync already.
                 Placeholder.SetIdentity(fullPath, identity);
                 created++;
-
-                if (ConnectionOf(fullPath) is { } connection)
-                    connection.Known[Relative(connection.RootPath, fullPath)] = (identity, p.IsDirectory);
             }
             catch (Exception ex)
             {
@@ -520,6 +517,13 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
     /// <summary>The path below the root in the filter's form: backslash-separated, no leading separator.</summary>
     private static string Relative(string root, string fullPath) =>
         Path.GetRelativePath(root, fullPath).Replace(Path.DirectorySeparatorChar, '\\');
+
+    /// <summary>Every placeholder under a connected root is known with its current identity, whoever made it.</summary>
+    internal static void Remember(string path, byte[] identity)
+    {
+        if (ConnectionOf(path) is { } connection)
+            connection.Known[Relative(connection.RootPath, path)] = (identity, Directory.Exists(path));
+    }
 
     private static Connection? ConnectionOf(string path)
     {
