@@ -339,14 +339,14 @@ public sealed class OnboardingService : IOnboardingService
 
         var roots = await _localStore.GetSyncRootsAsync(ct).ConfigureAwait(false);
         // Each root is handled on its own: one failure is logged and skipped so the others are
-        // still unmounted and the credentials still get cleared. The MountedTeams gauge is not
-        // decremented here.
+        // still unmounted and the credentials still get cleared.
         foreach (var root in roots)
         {
             try
             {
                 await _registrar.UnregisterAsync(root.SyncRootId, root.NamespaceClsid, ct).ConfigureAwait(false);
                 await _localStore.RemoveSyncRootAsync(root.TeamId, ct).ConfigureAwait(false);
+                EvmetoMetrics.MountedTeams.Add(-1);
             }
             catch (Exception ex)
             {

@@ -90,8 +90,8 @@ public sealed class NatsEventHandler
     }
 
     /// <summary>
-    /// Creates the placeholder on disk, then records local state with Placeholder hydration even if
-    /// creation failed, so the store reflects the server item regardless.
+    /// Creates the placeholder on disk, then records local state with Placeholder hydration; a
+    /// failed creation records nothing, so a later event creates the item as new.
     /// </summary>
     private async Task HandleNewItemAsync(string teamId, Item item, string windowsName, string syncRootPath, CancellationToken ct)
     {
@@ -128,9 +128,9 @@ public sealed class NatsEventHandler
         }
         catch (Exception ex)
         {
-            // Failure is only logged; the database row below is still written so the item is known
-            // locally.
+            // Failure is logged and no database row is written, so the item stays unknown locally.
             _logger.LogWarning(ex, "Failed to create placeholder for {ItemId} at {PathHash}", item.Id, TelemetryPii.SanitizePath(parentAbsPath));
+            return;
         }
 
         // Update database
@@ -171,7 +171,8 @@ public sealed class NatsEventHandler
                             !string.Equals(item.Sha256, existing.LastKnownServerSha256, StringComparison.OrdinalIgnoreCase);
 
         // Only a hydrated file holds local content that is now out of date; placeholders fetch on
-        // demand and directories have no content hash.
+        // demand and directories have no content hash. A failed dehydrate keeps the old hash and
+        // state, so the next event tries again.
         if (sha256Changed && existing.LocalHydrationState == HydrationState.Hydrated && !item.IsDirectory)
         {
             var fullPath = SyncPathHelper.ToLocalPath(syncRootPath, existing.RelativePath);
@@ -183,6 +184,8 @@ public sealed class NatsEventHandler
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Failed to dehydrate {ItemId} at {PathHash}", item.Id, TelemetryPii.SanitizePath(fullPath));
+                sha256Changed = false;
+                item = item with { Sha256 = existing.LastKnownServerSha256 };
             }
         }
 

@@ -53,8 +53,9 @@ public sealed class ReliableSyncCoordinator : IAsyncDisposable
         // Linked to the caller's token, so cancelling either that token or this team's source
         // stops both the NATS handler and the polling loop.
         var teamCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // A second start for the same team replaces the stored source without cancelling or
-        // disposing the earlier one, so its loops keep running.
+        // A second start for the same team first stops the loops of the earlier one.
+        if (_teamCts.ContainsKey(teamId))
+            await StopTeamAsync(teamId, ct).ConfigureAwait(false);
         _teamCts[teamId] = teamCts;
 
         _logger.LogInformation("Starting reliable sync for team {TeamId}", teamId);
@@ -108,9 +109,13 @@ public sealed class ReliableSyncCoordinator : IAsyncDisposable
             teamCts.Dispose();
         }
 
-        // Called even when the team had no entry, and no team id is passed to StopAsync.
-        try { await _nats.StopAsync(ct).ConfigureAwait(false); }
-        catch (Exception ex) { _logger.LogWarning(ex, "Error stopping NATS for team {TeamId}", teamId); }
+        // Cancelling the team's source ends its subscription loop; the shared subscriber is
+        // stopped only once no team is left.
+        if (_teamCts.IsEmpty)
+        {
+            try { await _nats.StopAsync(ct).ConfigureAwait(false); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Error stopping NATS for team {TeamId}", teamId); }
+        }
     }
 
     /// <summary>Stops all running team syncs.</summary>
@@ -148,10 +153,9 @@ public sealed class ReliableSyncCoordinator : IAsyncDisposable
 
             foreach (var item in response.Entries)
             {
-                // With no cursor every entry is reported as an insert; after the first page since
-                // holds the next cursor, so later pages report updates.
+                // With no stored cursor every entry, on every page, is reported as an insert.
                 var evt = new NatsItemEvent(
-                    EventType: item.IsDeleted ? "DELETE" : (since == null ? "INSERT" : "UPDATE"),
+                    EventType: item.IsDeleted ? "DELETE" : (cursor == null ? "INSERT" : "UPDATE"),
                     Record: item,
                     DispatchedAt: DateTimeOffset.UtcNow);
 

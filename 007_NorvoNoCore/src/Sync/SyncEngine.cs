@@ -135,8 +135,11 @@ public sealed class SyncEngine : IAsyncDisposable
         });
 
         // No ConfigureAwait here, unlike the other awaits, so the continuation may resume on the
-        // captured context.
-        var connectionKey = await _cldApi.ConnectSyncRootAsync(root.LocalPath, callbackHandler, ct);
+        // captured context. A failed connect disposes the context, which owns the watcher and the
+        // client.
+        ulong connectionKey;
+        try { connectionKey = await _cldApi.ConnectSyncRootAsync(root.LocalPath, callbackHandler, ct); }
+        catch { await context.DisposeAsync(); throw; }
 
         // Register context in dispatcher so it can route callbacks to this team
         _dispatcher.RegisterTeamContext(connectionKey, context);
@@ -242,10 +245,9 @@ public sealed class SyncEngine : IAsyncDisposable
 
             if (!delta.HasMore)
             {
-                // The local clock, not the server cursor, becomes the next starting point, so
-                // changes stamped between the last fetch and now may be skipped or repeated
-                // depending on clock skew.
-                await _store.SetSyncCursorAsync(root.TeamId, DateTimeOffset.UtcNow, ct).ConfigureAwait(false);
+                // The server cursor becomes the next starting point; the local clock only stands
+                // in when the server sends none.
+                await _store.SetSyncCursorAsync(root.TeamId, delta.NextCursor ?? DateTimeOffset.UtcNow, ct).ConfigureAwait(false);
                 break;
             }
 
@@ -261,8 +263,8 @@ public sealed class SyncEngine : IAsyncDisposable
     private async Task ProcessDeltaEntriesAsync(SyncRootConfig root, IReadOnlyList<Item> entries, CancellationToken ct)
     {
         // Deletes run before upserts so a name freed by a deleted item can be reused by an
-        // incoming one in the same batch.
-        var deletedItems = entries.Where(e => e.IsDeleted).ToList();
+        // incoming one in the same batch; files before folders, so a folder is empty by its turn.
+        var deletedItems = entries.Where(e => e.IsDeleted).OrderBy(e => e.IsDirectory).ToList();
         var activeItems = entries.Where(e => !e.IsDeleted).ToList();
 
         // ---- Handle deleted items ----
@@ -273,17 +275,24 @@ public sealed class SyncEngine : IAsyncDisposable
             {
                 // Delete the placeholder from the local file system
                 var itemPath = SyncPathHelper.ToLocalPath(root.LocalPath, existing.RelativePath);
-                // Non-recursive delete throws on a non-empty folder; the exception leaves the
-                // store entry in place and aborts the rest of the batch.
-                if (item.IsDirectory)
+                // Non-recursive delete throws on a non-empty folder; that is logged, and the folder
+                // and its local content stay on disk.
+                try
                 {
-                    if (Directory.Exists(itemPath))
-                        Directory.Delete(itemPath, recursive: false);
+                    if (item.IsDirectory)
+                    {
+                        if (Directory.Exists(itemPath))
+                            Directory.Delete(itemPath, recursive: false);
+                    }
+                    else
+                    {
+                        if (File.Exists(itemPath))
+                            File.Delete(itemPath);
+                    }
                 }
-                else
+                catch (IOException ex)
                 {
-                    if (File.Exists(itemPath))
-                        File.Delete(itemPath);
+                    _logger.LogWarning(ex, "Failed to remove local entry of deleted item {ItemId}", item.Id);
                 }
 
                 // The store entry is removed even when the file was already gone from disk.
@@ -294,11 +303,13 @@ public sealed class SyncEngine : IAsyncDisposable
         // ---- Handle new/updated active items ----
         if (activeItems.Count == 0) return;
 
-        // Group by parentId so we can batch-create under a single sync root call
-        var byParent = activeItems.GroupBy(i => i.ParentId).ToList();
+        // Group by parentId so we can batch-create under a single sync root call; a group comes
+        // after the group of its parent folder when that folder is in this batch too.
+        var parentInBatch = activeItems.DistinctBy(i => i.Id).ToDictionary(i => i.Id, i => i.ParentId);
+        int Depth(string? id) => id is not null && parentInBatch.TryGetValue(id, out var parent) ? 1 + Depth(parent) : 0;
+        var byParent = activeItems.GroupBy(i => i.ParentId).OrderBy(g => Depth(g.Key)).ToList();
 
-        // Parents are processed in grouping order, not tree order, so a child whose parent arrives
-        // in a later group or page gets no path and is skipped.
+        // A child whose parent arrives in a later page gets no path and is skipped.
         foreach (var group in byParent)
         {
             // Determine the local path for this parent folder

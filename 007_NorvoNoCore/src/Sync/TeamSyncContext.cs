@@ -59,7 +59,7 @@ public sealed class TeamSyncContext : IAsyncDisposable, IDisposable
 
     public void Dispose()
     {
-        // The client is disposed first here because the watcher stop below may time out, and the
+        // The client is disposed first here because the watcher dispose below may time out, and the
         // client should not be left undisposed in that case.
         StorageHttpClient?.Dispose();
 
@@ -71,7 +71,7 @@ public sealed class TeamSyncContext : IAsyncDisposable, IDisposable
         {
             try
             {
-                var stopTask = FileWatcher.StopAsync();
+                var stopTask = FileWatcher.DisposeAsync();
                 // The wait is capped at two seconds. A stop that never completes then only logs a
                 // warning and does not hang the caller.
                 if (!stopTask.AsTask().Wait(TimeSpan.FromSeconds(2)))
