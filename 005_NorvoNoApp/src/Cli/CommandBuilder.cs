@@ -532,21 +532,21 @@ public static class CommandBuilder
             // files parse to nothing and show zero entries.
             var lines = (await File.ReadAllLinesAsync(logFile, ct))
                 .Where(l => !string.IsNullOrWhiteSpace(l))
-                .Select(l => { try { return System.Text.Json.JsonDocument.Parse(l); } catch { return null; } })
+                .Select(l => { try { using var d = System.Text.Json.JsonDocument.Parse(l); return (System.Text.Json.JsonElement?)d.RootElement.Clone(); } catch { return null; } })
                 .Where(j => j is not null)
-                .Where(j => Rank(j!.RootElement.TryGetProperty("@l", out var lvlEl)
+                .Where(j => Rank(j!.Value.TryGetProperty("@l", out var lvlEl)
                                 ? lvlEl.GetString() ?? "Information" : "Information") >= Rank(minLevel))
                 .TakeLast(tail)
                 .ToList();
 
             foreach (var doc in lines)
             {
-                var ts = doc!.RootElement.TryGetProperty("@t", out var t) ? t.GetString() : "";
-                var msg = doc.RootElement.TryGetProperty("@m", out var m) ? m.GetString() : "";
+                var ts = doc!.Value.TryGetProperty("@t", out var t) ? t.GetString() : "";
+                var msg = doc.Value.TryGetProperty("@m", out var m) ? m.GetString() : "";
                 // A missing or null "@l" is treated as Information for display, as in the filter
                 // above.
-                var lvl = doc.RootElement.TryGetProperty("@l", out var l) ? l.GetString() ?? "INF" : "INF";
-                var ex = doc.RootElement.TryGetProperty("@x", out var x) ? x.GetString() : null;
+                var lvl = doc.Value.TryGetProperty("@l", out var l) ? l.GetString() ?? "INF" : "INF";
+                var ex = doc.Value.TryGetProperty("@x", out var x) ? x.GetString() : null;
 
                 // Any level not listed here, including "Verbose", is shown as "INF". The filter
                 // still ranks Verbose below Debug, but only the displayed tag is affected.
