@@ -85,8 +85,9 @@ public partial class App : Application
                 shared: true)
             .CreateLogger();
 
-        // dispose: false keeps the bootstrap logger alive when this factory is disposed.
-        var bootstrapLoggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(b => b.AddSerilog(bootstrapLogger, dispose: false));
+        // dispose: true closes the bootstrap logger and its file when this factory is disposed at
+        // the end of startup, once the host logger has taken over.
+        using var bootstrapLoggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(b => b.AddSerilog(bootstrapLogger, dispose: true));
         _instanceGuard = new SingleInstanceGuard(appDataPath, bootstrapLoggerFactory.CreateLogger<SingleInstanceGuard>());
         // The check runs before the host is built. A second copy therefore exits without opening
         // the state database or starting any sync services.
@@ -120,7 +121,8 @@ public partial class App : Application
             .ConfigureAppConfiguration((ctx, config) =>
             {
                 // The embedded appsettings.json is added first, so a loose file next to the exe,
-                // and then the environment-specific file, override its values. Later sources win.
+                // and then the environment-specific file, override its values. Later sources win,
+                // so environment variables and the command line are added again last.
                 var embeddedStream = typeof(App).Assembly
                     .GetManifestResourceStream("appsettings.json");
                 if (embeddedStream is not null)
@@ -130,7 +132,9 @@ public partial class App : Application
                 // Both files are optional, so a missing file is not an error. reloadOnChange is
                 // false, so edits take effect only after a restart.
                 config.AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
-                    .AddJsonFile($"appsettings.{ctx.HostingEnvironment.EnvironmentName}.json", optional: true, reloadOnChange: false);
+                    .AddJsonFile($"appsettings.{ctx.HostingEnvironment.EnvironmentName}.json", optional: true, reloadOnChange: false)
+                    .AddEnvironmentVariables()
+                    .AddCommandLine(args);
             })
             .ConfigureServices((ctx, services) => ConfigureServices(ctx, services, appDataPath, dbPath))
             .Build();
@@ -145,10 +149,10 @@ public partial class App : Application
             var autoStart = _host.Services.GetRequiredService<IAutoStartService>();
             // Only an already-enabled entry is rewritten, so a user who turned auto-start off is
             // never re-enrolled.
-            var state = await autoStart.GetStateAsync().ConfigureAwait(false);
+            var state = await autoStart.GetStateAsync();
             if (state == AutoStartState.Enabled)
             {
-                await autoStart.EnableAsync().ConfigureAwait(false);
+                await autoStart.EnableAsync();
             }
         }
         catch (Exception ex)
@@ -165,7 +169,7 @@ public partial class App : Application
         {
             var onboarding = _host.Services.GetRequiredService<IOnboardingService>();
             // Failures are logged and ignored, so a partial retrofit is retried on the next start.
-            await onboarding.RetrofitNamespaceClsidsAsync().ConfigureAwait(false);
+            await onboarding.RetrofitNamespaceClsidsAsync();
         }
         catch (Exception ex)
         {

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -20,6 +21,7 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
 {
     private readonly ISyncEventBus _eventBus;
     private readonly IConfigService _configService;
+    private readonly ILocalStore _localStore;
     private readonly ILogger<WindowsToastNotificationService> _logger;
 
     private static readonly TimeSpan SuccessThrottleWindow = TimeSpan.FromSeconds(30);
@@ -44,10 +46,12 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
     public WindowsToastNotificationService(
         ISyncEventBus eventBus,
         IConfigService configService,
+        ILocalStore localStore,
         ILogger<WindowsToastNotificationService> logger)
     {
         _eventBus = eventBus ?? throw new ArgumentNullException(nameof(eventBus));
         _configService = configService ?? throw new ArgumentNullException(nameof(configService));
+        _localStore = localStore ?? throw new ArgumentNullException(nameof(localStore));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
@@ -201,6 +205,7 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
         var config = GetConfigSync();
         if (config?.ToastOnUploadSuccess != true)
             return;
+        var teamName = GetTeamNameSync(args.TeamId);
 
         // Each call adds one to the pending count and remembers only the latest file and team. A
         // burst of uploads is therefore shown as one count, and the file name is used only when
@@ -211,7 +216,7 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
 
             _pendingSuccessCount++;
             _pendingSuccessFileName = args.FileName;
-            _pendingSuccessTeamName = args.TeamId;
+            _pendingSuccessTeamName = teamName;
 
             // Check if within throttle window
             var elapsed = now - _lastSuccessToast;
@@ -269,7 +274,7 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
 
     private void ShowSuccessToastInternal(int count, string fileName, string team)
     {
-        // Example: five uploads in a burst give "5 files synced to" plus the TeamId of the last
+        // Example: five uploads in a burst give "5 files synced to" plus the team name of the last
         // upload. A single upload gives that file's name.
         var message = count == 1
             ? $"{fileName} synced to {team}"
@@ -356,6 +361,21 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
         {
             _logger.LogWarning(ex, "Could not load config for toast check");
             return null;
+        }
+    }
+
+    private string GetTeamNameSync(string teamId)
+    {
+        try
+        {
+            // The readable name is the one stored with the team's sync root; the id stands in when
+            // the root is not found or the store cannot be read.
+            var roots = _localStore.GetSyncRootsAsync().GetAwaiter().GetResult();
+            return roots.FirstOrDefault(r => r.TeamId == teamId)?.TeamName ?? teamId;
+        }
+        catch (Exception)
+        {
+            return teamId;
         }
     }
 

@@ -40,6 +40,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     private bool _disposed;
     // From the stored config, read in InitialiseAsync; until then the default (false).
     private bool _syncOnMeteredConnection;
+    // Numbers each queue preview query, so a result that finishes after a newer one is dropped.
+    private int _queuePreviewVersion;
 
     // ---------------------------------------------------------------------
     // Observable state
@@ -432,6 +434,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     {
         // The preview query runs on the thread pool so the event source is not blocked. Failures
         // are logged and the preview stays as it was.
+        var version = Interlocked.Increment(ref _queuePreviewVersion);
         _ = Task.Run(async () =>
         {
             try
@@ -439,6 +442,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                 var preview = await _queue.GetQueuePreviewAsync(10).ConfigureAwait(false);
                 Dispatch(() =>
                 {
+                    if (version != Volatile.Read(ref _queuePreviewVersion))
+                        return;
                     // QueueDepth has to be set before UpdateQueuePreviewUnsafe, because that
                     // method works out QueueOverflow from QueueDepth.
                     QueueDepth = args.Depth;

@@ -212,7 +212,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanSignInWithBrowser))]
     private async Task SignInWithBrowserAsync()
     {
-        var cts = new CancellationTokenSource();
+        using var cts = new CancellationTokenSource();
         _browserCts = cts;
         IsBrowserSigningIn = true;
         // IsSigningIn is also set so that both sign-in commands are disabled while the browser

@@ -70,6 +70,12 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
 
     // ── Guard against recursion in AutoStart property changed ──────────────
     private bool _applyingAutoStart;
+    // Set while the code, not the user, changes StartWithWindows, so that change is not applied.
+    private bool _settingStartWithWindows;
+    // A toggle made while an apply was running; applied once that apply has ended.
+    private bool _autoStartTogglePending;
+    // Set when loading fails, so a save cannot overwrite the stored settings with the defaults.
+    private bool _loadFailed;
 
     // ── Constructor ────────────────────────────────────────────────────────
     public SettingsViewModel(
@@ -122,18 +128,25 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
                 ToastOnNetworkPause      = config.ToastOnNetworkPause;
                 SaveError                = string.Empty;
 
-                // Setting this raises OnStartWithWindowsChanged, which calls the auto-start
-                // service again with the loaded value.
+                // The loaded value only shows the current state, so it is not applied again.
+                _settingStartWithWindows = true;
                 StartWithWindows         = autoStartState is AutoStartState.Enabled or AutoStartState.EnabledByPolicy;
+                _settingStartWithWindows = false;
                 StartWithWindowsControlledByPolicy = autoStartState is AutoStartState.EnabledByPolicy or AutoStartState.DisabledByPolicy;
                 AutoStartError           = string.Empty;
             });
         }
         catch (Exception ex)
         {
-            // A failed load leaves the field defaults in place, and no message is shown to the
-            // user.
+            // A failed load leaves the field defaults in place, so the error is shown and saving
+            // is blocked.
             _logger.LogError(ex, "Failed to load settings");
+            _dispatch(() =>
+            {
+                _loadFailed = true;
+                SaveError   = "Could not load settings. Check log for details.";
+                SaveCommand.NotifyCanExecuteChanged();
+            });
         }
     }
 
@@ -141,15 +154,15 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
     // Runs the actual auto-start operation when the user toggles the toggle.
     private async Task ApplyAutoStartAsync(bool enable)
     {
-        // Guard against callback recursion: if we're already applying a change
-        // triggered by OnStartWithWindowsChanged, don't recurse.
+        // A toggle made while a change is still being applied is applied once that change ends.
         if (_applyingAutoStart)
         {
+            _autoStartTogglePending = true;
             return;
         }
 
-        // The flag is set and cleared across awaits without a lock, so it only blocks re-entry
-        // that arrives while an apply is still running.
+        // The flag is set and cleared on the UI thread, so it only blocks re-entry that arrives
+        // while an apply is still running.
         _applyingAutoStart = true;
         AutoStartError = string.Empty;
 
@@ -176,8 +189,10 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
                 var isActivated = resultState is AutoStartState.Enabled or AutoStartState.EnabledByPolicy;
                 if (isActivated != enable)
                 {
-                    // Operation failed or was blocked by policy — revert toggle silently
+                    // Operation failed or was blocked by policy — revert toggle without applying it
+                    _settingStartWithWindows = true;
                     StartWithWindows = isActivated;
+                    _settingStartWithWindows = false;
                     AutoStartError = resultState is AutoStartState.EnabledByPolicy or AutoStartState.DisabledByPolicy
                         ? "Cannot change startup setting: controlled by system policy."
                         : "Cannot modify startup entry. Check system permissions.";
@@ -196,13 +211,25 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
             _dispatch(() =>
             {
                 // Revert toggle silently instead of showing dialog (Windows startup is not critical)
+                _settingStartWithWindows = true;
                 StartWithWindows = !enable;
+                _settingStartWithWindows = false;
                 AutoStartError = "Cannot modify startup entry. Check system permissions.";
             });
         }
         finally
         {
-            _applyingAutoStart = false;
+            // Cleared on the UI thread after the result above has been shown; a toggle made
+            // meanwhile is then applied with the value the toggle now shows.
+            _dispatch(() =>
+            {
+                _applyingAutoStart = false;
+                if (_autoStartTogglePending)
+                {
+                    _autoStartTogglePending = false;
+                    _ = ApplyAutoStartAsync(StartWithWindows);
+                }
+            });
         }
     }
 
@@ -216,7 +243,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
         {
             // The stored config is read again and only the fields from this screen are replaced,
             // so other settings are kept as they were.
-            var config = await _configService.GetConfigAsync(ct).ConfigureAwait(false);
+            var config = await _configService.GetConfigAsync(ct);
             var updated = config with
             {
                 SyncOnMeteredConnection = SyncOnMeteredConnection,
@@ -227,7 +254,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
                 ToastOnNetworkPause     = ToastOnNetworkPause
             };
 
-            await _configService.SaveConfigAsync(updated, ct).ConfigureAwait(false);
+            await _configService.SaveConfigAsync(updated, ct);
             // Listeners are told only after the save succeeds; when the save throws, no
             // notification is sent.
             _configChangeNotifier.NotifyChanged(updated);
@@ -239,8 +266,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to save settings");
-            // After ConfigureAwait(false), this and IsSaving may be set off the UI thread, unlike
-            // the dispatched updates elsewhere.
+            // The awaits above resume on the caller's (UI) thread, so this and IsSaving are set
+            // there.
             SaveError = "Could not save settings. Check log for details.";
         }
         finally
@@ -251,9 +278,9 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// The IsSaving attribute refreshes this check, so the command is disabled while a save is
-    /// running.
+    /// running, and after a failed load.
     /// </summary>
-    private bool CanSave() => !IsSaving;
+    private bool CanSave() => !IsSaving && !_loadFailed;
 
     [RelayCommand]
     private void Cancel() => _navigationService.CloseSettingsWindow();
@@ -286,7 +313,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
     partial void OnStartWithWindowsChanged(bool value)
     {
         // Fire-and-forget: ApplyAutoStartAsync catches exceptions thrown after its first await and
-        // reports them through the logger and AutoStartError.
-        _ = ApplyAutoStartAsync(value);
+        // reports them through the logger and AutoStartError. A value set by the code is not applied.
+        if (!_settingStartWithWindows)
+            _ = ApplyAutoStartAsync(value);
     }
 }
