@@ -88,7 +88,7 @@ public sealed class SyncRootRegistrar : ISyncRootRegistrar
             Id = syncRootId,
             Path = storageFolder,
             DisplayNameResource = displayName,
-            IconResource = EnsureIconOnDisk() + ",0",
+            IconResource = EnsureIconOnDisk(),
             HydrationPolicy = StorageProviderHydrationPolicy.Progressive,
             HydrationPolicyModifier = StorageProviderHydrationPolicyModifier.AutoDehydrationAllowed,
             PopulationPolicy = StorageProviderPopulationPolicy.Full,
@@ -304,7 +304,7 @@ public sealed class SyncRootRegistrar : ISyncRootRegistrar
 
     /// <summary>
     /// Writes the embedded icon to the local app data folder on every call, overwriting any earlier
-    /// copy, and returns its path for use as an icon resource.
+    /// copy, and returns its path with the icon index as an icon resource.
     /// </summary>
     internal static string EnsureIconOnDisk()
     {
@@ -327,6 +327,6 @@ public sealed class SyncRootRegistrar : ISyncRootRegistrar
         // replaced.
         using var file = File.Create(iconPath);
         resource.CopyTo(file);
-        return iconPath;
+        return iconPath + ",0";
     }
 }

@@ -47,10 +47,10 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
     private readonly ILogger<CldApiClient> _logger;
 
     /// <summary>
-    /// Instance connection registry - delegates to the class-level static dictionary.
-    /// Callers look up handlers by connection key in the unmanaged callback thunks.
+    /// Connections made by this instance; each is also in the class-level dictionary, where the
+    /// unmanaged callback thunks look up handlers by connection key.
     /// </summary>
-    private readonly ConcurrentDictionary<ulong, ConnectionState> _connections = s_connections;
+    private readonly ConcurrentDictionary<ulong, ConnectionState> _connections = new();
 
     // Native P/Invoke: CfConnectSyncRoot
     [DllImport("cldapi.dll", EntryPoint = "CfConnectSyncRoot", CallingConvention = CallingConvention.StdCall, ExactSpelling = true)]
@@ -478,13 +478,15 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
             // not throw.
             uint entriesProcessed = 0;
             var span = nativePlaceholders.AsSpan();
-            // The HRESULT is not checked, so a total failure appears only as entriesProcessed
-            // below n.
-            PInvoke.CfCreatePlaceholders(
+            // A failure before any entry was processed (e.g. a parent outside a connected sync
+            // root) throws; failures of single entries show only as entriesProcessed below n.
+            var createHr = PInvoke.CfCreatePlaceholders(
                 parentPath,
                 span,
                 CF_CREATE_FLAGS.CF_CREATE_FLAG_NONE,
                 &entriesProcessed);
+            if (createHr.Value < 0 && entriesProcessed == 0)
+                Marshal.ThrowExceptionForHR(createHr.Value);
 
             // Log partial creation — transient conditions (ACL gaps, disk full)
             // can silently leave a directory partially populated with no error surface.
@@ -667,11 +669,11 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
 
             case CfCallbackType.FetchPlaceholders:
                 // CF_OPERATION_TYPE_TRANSFER_PLACEHOLDERS with an empty placeholder list and
-                // CompletionStatus = 0x800703E5 (HRESULT_FROM_WIN32(ERROR_IO_PENDING)).
+                // CompletionStatus = STATUS_SUCCESS, so the request is not failed.
                 op.Type = CF_OPERATION_TYPE.CF_OPERATION_TYPE_TRANSFER_PLACEHOLDERS;
                 // The empty placeholder list reports that entries will follow later, rather than
                 // that the folder is empty.
-                opParams.Anonymous.TransferPlaceholders.CompletionStatus = (NTSTATUS)unchecked((int)0x800703E5);
+                opParams.Anonymous.TransferPlaceholders.CompletionStatus = (NTSTATUS)0;
                 opParams.Anonymous.TransferPlaceholders.Flags = CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAGS.CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAG_NONE;
                 opParams.Anonymous.TransferPlaceholders.PlaceholderTotalCount = 0;
                 opParams.Anonymous.TransferPlaceholders.PlaceholderArray = null;
@@ -679,10 +681,10 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
                 break;
 
             default:
-                // Other callback types: ACK_DATA with the pending status and no data payload.
+                // Other callback types: ACK_DATA with STATUS_SUCCESS and no data payload.
                 op.Type = CF_OPERATION_TYPE.CF_OPERATION_TYPE_ACK_DATA;
                 // The pending ack sends no data range, so Offset and Length stay 0.
-                opParams.Anonymous.AckData.CompletionStatus = (NTSTATUS)unchecked((int)0x800703E5);
+                opParams.Anonymous.AckData.CompletionStatus = (NTSTATUS)0;
                 opParams.Anonymous.AckData.Offset = 0;
                 opParams.Anonymous.AckData.Length = 0;
                 break;
@@ -861,7 +863,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
             dwShareMode: (uint)(FILE_SHARE_MODE.FILE_SHARE_READ | FILE_SHARE_MODE.FILE_SHARE_WRITE | FILE_SHARE_MODE.FILE_SHARE_DELETE),  // full sharing so we don't block hydration
             lpSecurityAttributes: nint.Zero,
             dwCreationDisposition: (uint)FILE_CREATION_DISPOSITION.OPEN_EXISTING,
-            dwFlagsAndAttributes: (uint)FILE_FLAGS_AND_ATTRIBUTES.FILE_ATTRIBUTE_NORMAL,
+            dwFlagsAndAttributes: (uint)FILE_FLAGS_AND_ATTRIBUTES.FILE_FLAG_BACKUP_SEMANTICS,  // needed to open a folder
             hTemplateFile: nint.Zero);
 
         if (fileHandle.IsInvalid)
@@ -1050,8 +1052,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // The keys are copied first so removal during disconnect does not disturb the enumeration;
-        // because the registry is shared, this disconnects connections created by every
-        // CldApiClient instance.
+        // only the connections made by this instance are disconnected.
         foreach (var key in _connections.Keys.ToArray())
         {
             try
