@@ -80,9 +80,9 @@ public sealed class StorageCliOperations
             return StorageUploadResult.Failure($"Destination parent is not a directory: {parentPath}");
         }
 
-        // This is looked up before the transfer, so an existing file at the destination gets
-        // replaced rather than a duplicate being confirmed next to it.
-        var existingItemId = await ResolveExistingFileAsync(destPath, ct).ConfigureAwait(false);
+        // The target (parent and name) is looked up before the transfer, so an existing file at the
+        // destination gets replaced rather than a duplicate being confirmed next to it.
+        var existingItemId = await ResolveExistingFileAsync($"{parentPath.TrimEnd('/')}/{name}", ct).ConfigureAwait(false);
 
         var info = new FileInfo(localSrc);
         // The SHA-256 and size are sent to the server first. When it reports AlreadyExists the

@@ -750,10 +750,13 @@ public sealed class CallbackDispatcher : IAsyncDisposable
         {
             if (parentChanged)
             {
+                // A target folder with no stored state has no known server id, so the move is not
+                // sent (it would land in the team root) and local state is not updated.
                 var targetParentId = string.IsNullOrEmpty(targetParentRel)
                     ? null
                     : await context.Mapper.GetItemIdFromPathAsync(
-                        context.TeamId, targetParentRel, context.Store, ct).ConfigureAwait(false);
+                        context.TeamId, targetParentRel, context.Store, ct).ConfigureAwait(false)
+                        ?? throw new ItemNotFoundException(targetParentRel, "Target folder has no stored state");
                 // The move is sent before the title patch. If the patch fails, the server keeps
                 // the new parent, while local state is not updated.
                 await context.Api.MoveItemAsync(itemId, targetParentId, ct).ConfigureAwait(false);

@@ -96,6 +96,8 @@ public sealed class NewFileWatcher : IAsyncDisposable
     private readonly ILogger<NewFileWatcher> _logger;
     private readonly TimeSpan _debounceDelay;
     private FileSystemWatcher? _watcher;
+    /// <summary>Guards the watcher's restart after an error against a stop running at the same time.</summary>
+    private readonly object _watcherLock = new();
 
     // Key: full path, Value: CancellationTokenSource for debounce
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _pendingDebounce = new();
@@ -161,6 +163,7 @@ public sealed class NewFileWatcher : IAsyncDisposable
     /// </summary>
     public async ValueTask StopAsync()
     {
+        lock (_watcherLock)
         if (_watcher is not null)
         {
             // Events are stopped before Dispose so no handler runs against a watcher being torn
@@ -189,10 +192,16 @@ public sealed class NewFileWatcher : IAsyncDisposable
         // Skip directories (only files)
         try
         {
-            // Directory events are dropped; only files are converted. If the check throws, the
-            // event is dropped too.
+            // Directory events are dropped; only files are converted. A folder created or moved in
+            // brings files that raise no event of their own, so each is taken as a new file. If
+            // the check throws, the event is dropped too.
             if (Directory.Exists(e.FullPath))
+            {
+                if (e.ChangeType == WatcherChangeTypes.Created)
+                    foreach (var file in Directory.EnumerateFiles(e.FullPath, "*", SearchOption.AllDirectories))
+                        OnFileCreatedOrChanged(sender, new FileSystemEventArgs(WatcherChangeTypes.Created, Path.GetDirectoryName(file)!, Path.GetFileName(file)));
                 return;
+            }
         }
         catch
         {
@@ -236,13 +245,18 @@ public sealed class NewFileWatcher : IAsyncDisposable
     private void OnWatcherError(object sender, ErrorEventArgs e)
     {
         // The watcher is recreated after an error; if the root no longer exists, Start only logs
-        // and the watcher stays off.
+        // and the watcher stays off. A watcher that a stop (or an earlier restart) has already
+        // replaced is not restarted.
         _logger.LogWarning(e.GetException(), "FileSystemWatcher error for team {TeamId} - attempting restart", _teamId);
         try
         {
-            _watcher?.Dispose();
-            _watcher = null;
-            Start();
+            lock (_watcherLock)
+            {
+                if (!ReferenceEquals(sender, _watcher)) return;
+                _watcher?.Dispose();
+                _watcher = null;
+                Start();
+            }
         }
         catch (Exception ex)
         {
@@ -391,6 +405,10 @@ public sealed class NewFileWatcher : IAsyncDisposable
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "NewFileWatcher: failed to enqueue upload for {PathHash}", TelemetryPii.SanitizePath(fullPath));
+            // The file is a placeholder already, so no later event queues it: the enqueue is tried
+            // again after the settle time, until it succeeds or the watcher is disposed.
+            await Task.Delay(_debounceDelay, ct).ConfigureAwait(false);
+            await EnqueueUploadAsync(fullPath, ct).ConfigureAwait(false);
         }
     }
 

@@ -6,11 +6,10 @@ public sealed partial class UploadPipeline
 {
     /// <summary>
     /// Runs one dequeued job as <see cref="ProcessNextAsync"/> does, then returns the slot the run
-    /// loop took for it, on every path.
+    /// loop took for it to the semaphore it was taken from, on every path.
     /// </summary>
-    private async Task ProcessJobConcurrentAsync(UploadJob job, CancellationToken ct)
+    private async Task ProcessJobConcurrentAsync(UploadJob job, SemaphoreSlim slot, CancellationToken ct)
     {
-        var slot = _concurrencySemaphore;
         try
         {
             await PublishQueueDepthAsync().ConfigureAwait(false);
@@ -32,7 +31,7 @@ public sealed partial class UploadPipeline
             }
             catch (ObjectDisposedException)
             {
-                // The limit changed meanwhile and the old semaphore was disposed.
+                // The pipeline was disposed meanwhile, and its semaphore with it.
             }
 
             await PublishQueueDepthAsync().ConfigureAwait(false);

@@ -110,9 +110,10 @@ public sealed partial class UploadPipeline : IDisposable
                 inFlight.RemoveAll(t => t.IsCompleted);
 
                 // A zero-timeout probe is used so the loop never blocks on a semaphore that
-                // HandleConfigChanged may swap and dispose. When all slots are busy it polls every
-                // 200 ms.
-                if (!await _concurrencySemaphore.WaitAsync(0, ct).ConfigureAwait(false))
+                // HandleConfigChanged may swap. When all slots are busy it polls every 200 ms. The
+                // slot is returned to the instance it was taken from, even after a swap.
+                var slot = _concurrencySemaphore;
+                if (!await slot.WaitAsync(0, ct).ConfigureAwait(false))
                 {
                     await Task.Delay(200, ct).ConfigureAwait(false);
                     continue;
@@ -127,21 +128,21 @@ public sealed partial class UploadPipeline : IDisposable
                 {
                     // The slot taken above must be returned if dequeue throws, or the concurrency
                     // capacity shrinks permanently.
-                    _concurrencySemaphore.Release();
+                    slot.Release();
                     throw;
                 }
 
                 if (job is null)
                 {
                     // An empty queue returns the slot and backs off 5 s before polling again.
-                    _concurrencySemaphore.Release();
+                    slot.Release();
                     await Task.Delay(5000, ct).ConfigureAwait(false);
                     continue;
                 }
 
                 // The job is not awaited, so up to the semaphore count of jobs run at once. This
                 // relies on the release happening in ProcessJobConcurrentAsync.
-                var t = ProcessJobConcurrentAsync(job, ct);
+                var t = ProcessJobConcurrentAsync(job, slot, ct);
                 inFlight.Add(t);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -151,9 +152,9 @@ public sealed partial class UploadPipeline : IDisposable
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Upload pipeline unexpected error");
-                // The delay uses ct, so cancellation during the backoff throws out of the loop
-                // instead of reaching the cancellation catch.
-                await Task.Delay(RetryDelayBaseMs, ct).ConfigureAwait(false);
+                // A cancellation during the backoff ends the delay without throwing, so the loop
+                // exits and still waits for the in-flight uploads.
+                await Task.Delay(RetryDelayBaseMs, ct).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
 
@@ -298,9 +299,10 @@ public sealed partial class UploadPipeline : IDisposable
                 _networkMonitor?.CurrentStatus, _networkMonitor?.IsWiFi);
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             // The signal is published before awaiting, so a network or config event arriving now
-            // completes this instance. An event arriving between the check above and this store is
-            // missed until the next event.
+            // completes this instance. The policy is checked again after the store, so an event
+            // that arrived between the check above and this store is not missed.
             _networkResumeSignal = tcs;
+            if (!ShouldPauseForNetwork()) break;
             using (ct.Register(() => tcs.TrySetCanceled(ct)))
                 await tcs.Task.ConfigureAwait(false);
         }
@@ -352,11 +354,12 @@ public sealed partial class UploadPipeline : IDisposable
                 _logger.LogInformation("MaxConcurrentUploads changed {Old} → {New}",
                     _currentMaxConcurrent, newMax);
                 var old = _concurrencySemaphore;
-                // Jobs already holding a slot on the old semaphore will release into a disposed
-                // instance. Only new acquisitions count against the new limit.
+                // Jobs already holding a slot on the old semaphore release it there, so it is
+                // disposed only when no slot is taken. Only new acquisitions count against the
+                // new limit.
                 _concurrencySemaphore = new SemaphoreSlim(newMax, newMax);
+                if (old.CurrentCount == _currentMaxConcurrent) old.Dispose();
                 _currentMaxConcurrent = newMax;
-                old.Dispose();
             }
         }
 

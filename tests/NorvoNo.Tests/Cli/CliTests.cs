@@ -235,6 +235,20 @@ public sealed class CliTests : IClassFixture<StandInServers>, IDisposable
         Assert.DoesNotContain("notes.txt", (await RunAsync("storage", "ls", "/Documents")).Output);
     }
 
+    [Fact]
+    public async Task Storage_cp_to_the_root_replaces_a_file_of_the_same_name_there()
+    {
+        await LoginAsync();
+        var local = Path.Combine(_home, "at-root.txt");
+        File.WriteAllText(local, "first\n");
+        Assert.DoesNotContain("replaced", (await RunAsync("storage", "cp", local, "evmeto:/")).Output);
+        File.WriteAllText(local, "second\n");
+
+        var again = await RunAsync("storage", "cp", local, "evmeto:/");
+        Assert.Contains("Uploaded: at-root.txt (", again.Output);
+        Assert.Contains("- replaced existing file", again.Output);
+    }
+
     // -------------------------------------------------------------------------
 
     private sealed record Run(int ExitCode, string Output, string Error);

@@ -105,6 +105,32 @@ public sealed class UploadPipelineTests : SyncTestBase
     }
 
     [Fact]
+    public async Task A_stop_mid_upload_puts_the_job_back_as_pending_and_reports_no_failure()
+    {
+        var failures = new List<UploadFailedEventArgs>();
+        _bus.UploadFailed += (_, e) => failures.Add(e);
+        using var stop = new CancellationTokenSource();
+        Api.UploadUrl = _ => { stop.Cancel(); return new(false, null, "https://upload.test/put", "direct"); };
+        await Enqueue("stopped.txt", "stopped");
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Pipeline().ProcessNextAsync(stop.Token));
+
+        Assert.Empty(failures);
+        var job = Assert.Single(await Queue.GetPendingAsync());
+        Assert.Equal((UploadJobState.Pending, 1), (job.State, job.Attempts));
+    }
+
+    [Fact]
+    public async Task A_stop_during_the_backoff_after_an_error_ends_the_run_loop_normally()
+    {
+        var pipeline = Pipeline();
+        pipeline.Dispose(); // every pass of the loop now fails: its semaphore is gone
+        using var stop = new CancellationTokenSource(300);
+
+        await pipeline.RunLoopAsync(stop.Token);
+    }
+
+    [Fact]
     public async Task A_stored_wifi_only_policy_holds_uploads_from_start_on_a_network_that_is_not_wifi()
     {
         var stored = await Config.GetConfigAsync() with { SyncOnWiFiOnly = true };
