@@ -1,3 +1,5 @@
+using NorvoNo.Core.Abstractions;
+
 namespace NorvoNo.Nats;
 
 /// <summary>
@@ -17,5 +19,5 @@ public sealed class NatsOptions
     public string Username { get; set; } = "norvono-windows";
 
     /// <summary>Name of the API key in the platform credential vault.</summary>
-    public string CredentialKey { get; set; } = "norvono-api-key";
+    public string CredentialKey { get; set; } = ICredentialStore.DefaultApiKeyId;
 }

@@ -87,7 +87,7 @@ public sealed class NatsSubscriber : INatsSubscriber, IAsyncDisposable
         //   (b) the configured credential key is the default "norvono-api-key".
         // Otherwise the static username/password pair is used.
         if (_tokenProvider is null
-            || !string.Equals(_options.CredentialKey, "norvono-api-key", StringComparison.Ordinal))
+            || !string.Equals(_options.CredentialKey, ICredentialStore.DefaultApiKeyId, StringComparison.Ordinal))
         {
             return new NatsAuthOpts
             {
