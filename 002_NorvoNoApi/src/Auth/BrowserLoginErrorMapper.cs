@@ -27,7 +27,7 @@ public static class BrowserLoginErrorMapper
         return exception switch
         {
             BrowserLoginException browser => Describe(browser),
-            SessionExpiredException => "Your Evmeto session has expired. Sign in again to continue.",
+            SessionExpiredException => SessionExpiredException.DefaultMessage,
             TokenRefreshFailedException refresh => refresh.Message,
             EvmetoAuthException => "The server did not accept the issued sign-in token (HTTP 401). Try again, or sign in with an API key.",
             EvmetoForbiddenException => "Signed in, but this account is not allowed to use NorvoNo (HTTP 403).",

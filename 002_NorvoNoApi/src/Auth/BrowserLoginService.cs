@@ -16,22 +16,22 @@ public sealed class BrowserLoginService : IBrowserLoginService
     /// <summary>How long the user has to finish signing in in the browser.</summary>
     public static readonly TimeSpan CallbackTimeout = TimeSpan.FromMinutes(5);
 
-    private readonly ILoopbackCallbackServerFactory _listeners;
+    private readonly ILoopbackCallbackServerFactory _listenerFactory;
     private readonly IBrowserLauncher _browser;
-    private readonly IOAuth2TokenClient _tokens;
+    private readonly IOAuth2TokenClient _tokenClient;
     private readonly BrowserLoginOptions _options;
     private readonly ILogger<BrowserLoginService> _logger;
 
     public BrowserLoginService(
-        ILoopbackCallbackServerFactory listeners,
+        ILoopbackCallbackServerFactory listenerFactory,
         IBrowserLauncher browser,
-        IOAuth2TokenClient tokens,
+        IOAuth2TokenClient tokenClient,
         IOptions<BrowserLoginOptions> options,
         ILogger<BrowserLoginService> logger)
     {
-        _listeners = listeners ?? throw new ArgumentNullException(nameof(listeners));
+        _listenerFactory = listenerFactory ?? throw new ArgumentNullException(nameof(listenerFactory));
         _browser = browser ?? throw new ArgumentNullException(nameof(browser));
-        _tokens = tokens ?? throw new ArgumentNullException(nameof(tokens));
+        _tokenClient = tokenClient ?? throw new ArgumentNullException(nameof(tokenClient));
         _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
@@ -52,7 +52,7 @@ public sealed class BrowserLoginService : IBrowserLoginService
         ILoopbackCallbackServer listener;
         try
         {
-            listener = _listeners.Start(OAuth2Constants.LoopbackCandidatePorts.Count);
+            listener = _listenerFactory.Start(OAuth2Constants.LoopbackCandidatePorts.Count);
         }
         catch (LoopbackListenerUnavailableException ex)
         {
@@ -105,7 +105,7 @@ public sealed class BrowserLoginService : IBrowserLoginService
 
             try
             {
-                var tokens = await _tokens.ExchangeCodeAsync(callback.Code!, verifier, listener.RedirectUri, ct).ConfigureAwait(false);
+                var tokens = await _tokenClient.ExchangeCodeAsync(callback.Code!, verifier, listener.RedirectUri, ct).ConfigureAwait(false);
                 _logger.LogInformation("Browser sign-in completed");
                 return tokens;
             }
