@@ -54,10 +54,10 @@ public sealed class SqliteLocalStore : ILocalStore, IAsyncDisposable
             var results = new List<SyncRootConfig>();
             while (await reader.ReadAsync(ct))
             {
-                var cursor = reader.IsDBNull(4) ? (string?)null : reader.GetString(4);
+                var cursor = reader.IsDBNull(4) ? null : reader.GetString(4);
                 // A NULL enabled column counts as enabled. Only a stored 0 disables a root.
                 var enabled = reader.IsDBNull(5) || reader.GetInt32(5) != 0;
-                var clsid = reader.IsDBNull(6) ? (string?)null : reader.GetString(6);
+                var clsid = reader.IsDBNull(6) ? null : reader.GetString(6);
                 // Columns 0 to 3 are read without a NULL check, so a NULL team_name, local_path or
                 // sync_root_id throws while reading.
                 results.Add(new SyncRootConfig(
@@ -189,10 +189,7 @@ public sealed class SqliteLocalStore : ILocalStore, IAsyncDisposable
             using var cmd = _conn.CreateCommand();
             // The column order must match the indexes in ReadFileState, since values are read by
             // position: 0 is item_id and 13 is last_seen.
-            cmd.CommandText = @"SELECT 
-        item_id, team_id, parent_id, server_name, windows_name, relative_path,
-        is_directory, size, last_known_server_sha256, local_content_sha256, local_hydration_state,
-        server_created, server_updated, last_seen FROM items_local WHERE item_id = $itemId";
+            cmd.CommandText = "SELECT " + ItemSelectColumns + " FROM items_local WHERE item_id = $itemId";
             cmd.Parameters.AddWithValue("$itemId", itemId);
 
             using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
@@ -279,10 +276,7 @@ public sealed class SqliteLocalStore : ILocalStore, IAsyncDisposable
             if (parentId is null)
             {
                 cmd.CommandText = @"
-                    SELECT 
-        item_id, team_id, parent_id, server_name, windows_name, relative_path,
-        is_directory, size, last_known_server_sha256, local_content_sha256, local_hydration_state,
-        server_created, server_updated, last_seen
+                    SELECT " + ItemSelectColumns + @"
                     FROM items_local
                     WHERE team_id = $teamId AND parent_id IS NULL
                     ORDER BY is_directory DESC, windows_name ASC";
@@ -291,10 +285,7 @@ public sealed class SqliteLocalStore : ILocalStore, IAsyncDisposable
             else
             {
                 cmd.CommandText = @"
-                    SELECT 
-        item_id, team_id, parent_id, server_name, windows_name, relative_path,
-        is_directory, size, last_known_server_sha256, local_content_sha256, local_hydration_state,
-        server_created, server_updated, last_seen
+                    SELECT " + ItemSelectColumns + @"
                     FROM items_local
                     WHERE team_id = $teamId AND parent_id = $parentId
                     ORDER BY is_directory DESC, windows_name ASC";
