@@ -92,7 +92,7 @@ internal class Program
         try
         {
             // Build the host for DI and configuration
-            var builder = Host.CreateDefaultBuilder(args)
+            var host = Host.CreateDefaultBuilder(args)
                 .UseSerilog((ctx, services, config) =>
                 {
                     // Re-create the full logger with DI services
@@ -249,7 +249,7 @@ internal class Program
                     });
                     // Binds the "Storage" section lazily, so CallbackDispatcher sees the
                     // configuration values when options are first read.
-                    services.AddOptions<StorageOptions>().BindConfiguration("Storage");
+                    services.AddOptions<StorageOptions>().BindConfiguration(StorageOptions.SectionName);
                     services.AddSingleton<CallbackDispatcher>(sp => new CallbackDispatcher(
                         cldApi: sp.GetRequiredService<ICldApiClient>(),
                         logger: sp.GetRequiredService<ILogger<CallbackDispatcher>>(),
@@ -299,7 +299,7 @@ internal class Program
                 .Build();
 
             // Invoke the CLI
-            var rootCommand = CommandBuilder.Build(builder);
+            var rootCommand = CommandBuilder.Build(host);
             // Returns the command's exit code; parse errors are reported through
             // System.CommandLine rather than the catch below.
             return await rootCommand.Parse(args).InvokeAsync(CommandBuilder.InvocationConfig);
