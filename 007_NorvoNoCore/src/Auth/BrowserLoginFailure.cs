@@ -3,10 +3,8 @@ namespace NorvoNo.Core.Auth;
 /// <summary>
 /// Stable failure classification for the browser (PKCE) login flow — mirrors the enum-in-Core
 /// pattern <c>AutoStartState</c>/<c>HydrationState</c> already established. The surfacing
-/// GUI/tray layer maps each value to its final wizard/tray recovery copy (see the browser-login
-/// widening's "Failure-branch copy is decided by the surfaced user intent, not only bool value"
-/// rule); this enum is only the raw, locale-neutral trigger for that decision, never the final
-/// user-facing string by itself.
+/// GUI/tray layer maps each value to its final wizard/tray recovery copy; this enum is only the
+/// raw, locale-neutral trigger for that decision, never the final user-facing string by itself.
 /// </summary>
 public enum BrowserLoginFailure
 {

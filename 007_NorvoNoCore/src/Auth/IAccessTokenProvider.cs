@@ -11,9 +11,8 @@ public interface IAccessTokenProvider
 {
     /// <summary>
     /// Fires at most once per "stored tokens became unusable and a refresh attempt also failed"
-    /// transition (see the browser-login widening's "One coherent wizard-access contract" rule)
-    /// — NOT on every 401 from an unrelated cause, and NOT again until useful access has been
-    /// restored and lost a second time.
+    /// transition — NOT on every 401 from an unrelated cause, and NOT again until useful access
+    /// has been restored and lost a second time.
     /// </summary>
     event EventHandler? SessionExpired;
 

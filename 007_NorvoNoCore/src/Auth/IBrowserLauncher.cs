@@ -3,8 +3,7 @@ namespace NorvoNo.Core.Auth;
 /// <summary>
 /// Opens the evmeto-api authorization URL in the user's external default browser. Abstracted
 /// because the real implementation must go through <c>Process.Start</c> unconditionally — never
-/// a WebView, never a "modal sign-in" dialog (see the browser-login widening's "The authorize
-/// URL opens in the user's real browser" rule). Tests inject a fake that simply records the URL.
+/// a WebView, never a "modal sign-in" dialog. Tests inject a fake that simply records the URL.
 /// </summary>
 public interface IBrowserLauncher
 {

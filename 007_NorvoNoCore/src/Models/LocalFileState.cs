@@ -2,7 +2,7 @@ namespace NorvoNo.Core.Models;
 
 /// <summary>
 /// Snapshot of a file or folder in the local SQLite cache.
-/// Written by <c>IFileStateRepository</c> (C6).
+/// Written by <c>ILocalStore</c>.
 /// </summary>
 public sealed record LocalFileState(
     string        ItemId,
@@ -10,7 +10,7 @@ public sealed record LocalFileState(
     string?       ParentId,
     /// <summary>Name as the server reports it — may contain illegal Windows chars.</summary>
     string        ServerName,
-    /// <summary>Name after <c>WindowsNameTranslator</c> has applied sanitisation.</summary>
+    /// <summary>Name after <c>WindowsNameSanitizer</c> has applied sanitisation.</summary>
     string        WindowsName,
     string        RelativePath,
     bool          IsDirectory,

@@ -2,7 +2,7 @@ namespace NorvoNo.Core.Models;
 
 /// <summary>
 /// Configuration for one CFAPI sync root (maps 1:1 to a team).
-/// Persisted to <c>%APPDATA%\NorvoNo\sync_roots.json</c> by C13.
+/// Persisted to <c>%APPDATA%\NorvoNo\sync_roots.json</c>.
 /// </summary>
 public sealed record SyncRootConfig(
     string          TeamId,

@@ -136,8 +136,8 @@ public sealed class StorageCliOperations
         }
 
         var confirmRequest = new ConfirmUploadRequest(sha256, name, contentType, info.Length, parent.Id, null, "windows-cli");
-        var response2 = await _api.ConfirmUploadAsync(confirmRequest, ct).ConfigureAwait(false);
-        return StorageUploadResult.Ok(response2, name);
+        var confirmResponse = await _api.ConfirmUploadAsync(confirmRequest, ct).ConfigureAwait(false);
+        return StorageUploadResult.Ok(confirmResponse, name);
     }
 
     /// <summary>

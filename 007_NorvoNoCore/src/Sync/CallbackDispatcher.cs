@@ -26,17 +26,17 @@ public sealed class CallbackDispatcher : IAsyncDisposable
     /// </summary>
     internal static readonly TimeSpan DefaultUploadDebounceDelay = TimeSpan.FromSeconds(2);
 
-    private const int StatusSuccess = 0;
-    private const int StatusUnspecifiedFailure = unchecked((int)0x80004005);
-    private const int StatusOperationAborted = unchecked((int)0x800703E3);
-    private const int StatusNotSupported = unchecked((int)0x80070032);
-    private const int StatusAccessDenied = unchecked((int)0x80070005);
-    private const int StatusFileExists = unchecked((int)0x80070050);
-    private const int StatusTransferFailed = unchecked((int)0xC000CF17);
-    private const int StatusTransferCancelled = unchecked((int)0xC000CF10);
-    private const int StatusTransferOffline = unchecked((int)0xC000CF16);
-    private const int StatusDehydratePendingUpload = unchecked((int)0xC000CF01);
-    private const int StatusDehydrateNoRemoteCopy = unchecked((int)0xC000CF03);
+    private const int StatusSuccess = HResults.S_OK;
+    private const int StatusUnspecifiedFailure = HResults.E_FAIL;
+    private const int StatusOperationAborted = HResults.ERROR_OPERATION_ABORTED;
+    private const int StatusNotSupported = HResults.ERROR_NOT_SUPPORTED;
+    private const int StatusAccessDenied = HResults.ERROR_ACCESS_DENIED;
+    private const int StatusFileExists = HResults.ERROR_FILE_EXISTS;
+    private const int StatusTransferFailed = HResults.STATUS_CLOUD_FILE_UNSUCCESSFUL;
+    private const int StatusTransferCancelled = HResults.STATUS_CLOUD_FILE_REQUEST_ABORTED;
+    private const int StatusTransferOffline = HResults.STATUS_CLOUD_FILE_NETWORK_UNAVAILABLE;
+    private const int StatusDehydratePendingUpload = HResults.STATUS_CLOUD_FILE_IN_USE;
+    private const int StatusDehydrateNoRemoteCopy = HResults.STATUS_CLOUD_FILE_NOT_IN_SYNC;
 
     private readonly ICldApiClient _cldApi;
     private readonly ILogger<CallbackDispatcher> _logger;
@@ -547,7 +547,7 @@ public sealed class CallbackDispatcher : IAsyncDisposable
     }
 
     /// <summary>
-    /// NORVONO_V1 storage callback hardening. Reject the cached HMAC URL before
+    /// Storage callback hardening. Reject the cached HMAC URL before
     /// HttpClient touches it if it's not HTTPS, has no host, or its host doesn't match
     /// any allowed pattern. Pattern matching is suffix-based so subdomains of an
     /// allowed host are also permitted (e.g. <c>storage.contoso.com</c> when
@@ -902,7 +902,7 @@ public sealed class CallbackDispatcher : IAsyncDisposable
             var contentType = Storage.StorageCliOperations.DetectContentType(fullPath);
             // Uses the server-side name from stored state. If there is none, the on-disk file name
             // is used instead.
-            var windowsName = local?.ServerName ?? Path.GetFileName(fullPath);
+            var originalName = local?.ServerName ?? Path.GetFileName(fullPath);
             var parentId = local?.ParentId;
 
             var job = new UploadJob(
@@ -911,7 +911,7 @@ public sealed class CallbackDispatcher : IAsyncDisposable
                 TeamId: context.TeamId,
                 ParentItemId: parentId,
                 LocalPath: fullPath,
-                OriginalName: windowsName,
+                OriginalName: originalName,
                 ContentType: contentType,
                 ComputedSha256: currentSha256,
                 FileSize: fileInfo.Length,

@@ -152,8 +152,7 @@ public sealed class HydrationService : IHydrationService
     private static bool IsAlreadyHydrated(string filePath)
     {
         // Throws if the file disappears between the read and this check.
-        var attrs = File.GetAttributes(filePath);
-        return !attrs.HasFlag(FileAttributes.Offline);
+        return !File.GetAttributes(filePath).HasFlag(FileAttributes.Offline);
     }
 
     /// <summary>

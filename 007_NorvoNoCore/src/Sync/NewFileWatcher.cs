@@ -327,8 +327,8 @@ public sealed class NewFileWatcher : IAsyncDisposable
             return;
         }
 
-        using var activity = EvmetoActivitySource.Source.StartActivity("Evmeto.NewFile.Convert");
-        activity?.SetTag("team.id", _teamId);
+        using var activity = EvmetoActivitySource.Source.StartActivity(EvmetoActivitySource.NewFileConvert);
+        activity?.SetTag(EvmetoActivitySource.Attributes.TeamId, _teamId);
 
         try
         {

@@ -139,8 +139,8 @@ public sealed class ReliableSyncCoordinator : IAsyncDisposable
 
         _logger.LogDebug("Delta poll starting for team {TeamId}, cursor={Cursor}", teamId, cursor);
         EvmetoMetrics.DeltaPolls.Add(1, new KeyValuePair<string, object?>("team.id", teamId));
-        using var activity = EvmetoActivitySource.Source.StartActivity("Evmeto.Delta.Poll", System.Diagnostics.ActivityKind.Internal);
-        activity?.SetTag("team.id", teamId);
+        using var activity = EvmetoActivitySource.Source.StartActivity(EvmetoActivitySource.DeltaPoll, System.Diagnostics.ActivityKind.Internal);
+        activity?.SetTag(EvmetoActivitySource.Attributes.TeamId, teamId);
 
         DeltaResponse response;
         int pageCount = 0;
@@ -188,8 +188,8 @@ public sealed class ReliableSyncCoordinator : IAsyncDisposable
                 teamId, totalEntries, pageCount);
 
         EvmetoMetrics.DeltaPollPages.Record(pageCount, new KeyValuePair<string, object?>("team.id", teamId));
-        activity?.SetTag("page.count", pageCount);
-        activity?.SetTag("entry.count", totalEntries);
+        activity?.SetTag(EvmetoActivitySource.Attributes.PageCount, pageCount);
+        activity?.SetTag(EvmetoActivitySource.Attributes.EntryCount, totalEntries);
     }
 
     public async ValueTask DisposeAsync()

@@ -142,8 +142,7 @@ public sealed partial class UploadPipeline : IDisposable
 
                 // The job is not awaited, so up to the semaphore count of jobs run at once. This
                 // relies on the release happening in ProcessJobConcurrentAsync.
-                var t = ProcessJobConcurrentAsync(job, slot, ct);
-                inFlight.Add(t);
+                inFlight.Add(ProcessJobConcurrentAsync(job, slot, ct));
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -371,12 +370,12 @@ public sealed partial class UploadPipeline : IDisposable
     private async Task ProcessJobAsync(UploadJob job, CancellationToken ct)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        using var activity = EvmetoActivitySource.Source.StartActivity("Evmeto.Upload.Job", System.Diagnostics.ActivityKind.Internal);
-        activity?.SetTag("team.id", job.TeamId);
-        activity?.SetTag("item.id", job.ItemId ?? "new");
-        activity?.SetTag("file.extension", TelemetryPii.GetExtension(job.OriginalName));
-        activity?.SetTag("file.size.bytes", job.FileSize);
-        activity?.SetTag("upload.attempts", job.Attempts);
+        using var activity = EvmetoActivitySource.Source.StartActivity(EvmetoActivitySource.UploadJob, System.Diagnostics.ActivityKind.Internal);
+        activity?.SetTag(EvmetoActivitySource.Attributes.TeamId, job.TeamId);
+        activity?.SetTag(EvmetoActivitySource.Attributes.ItemId, job.ItemId ?? "new");
+        activity?.SetTag(EvmetoActivitySource.Attributes.FileExtension, TelemetryPii.GetExtension(job.OriginalName));
+        activity?.SetTag(EvmetoActivitySource.Attributes.FileSizeBytes, job.FileSize);
+        activity?.SetTag(EvmetoActivitySource.Attributes.UploadAttempts, job.Attempts);
 
         _eventBus?.PublishUploadStarted(new UploadStartedEventArgs(job.Id, job.TeamId, job.OriginalName, job.FileSize));
 
@@ -555,8 +554,8 @@ public sealed partial class UploadPipeline : IDisposable
         // changed since it was queued, the send may fail.
         request.Content.Headers.ContentLength = fileSize;
         // An unparseable content type is silently omitted and the header is left unset.
-        if (MediaTypeHeaderValue.TryParse(contentType, out var ct2))
-            request.Content.Headers.ContentType = ct2;
+        if (MediaTypeHeaderValue.TryParse(contentType, out var mediaType))
+            request.Content.Headers.ContentType = mediaType;
 
         using var response = await _storageHttpClient.SendAsync(request, ct).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();

@@ -7,7 +7,7 @@ public static class EvmetoMetrics
     /// <summary>
     /// One meter for the process; instruments on it are created once, when the class is first used.
     /// </summary>
-    public static readonly Meter Meter = new("norvono-windows", "1.0.0");
+    public static readonly Meter Meter = new(EvmetoActivitySource.SourceName, "1.0.0");
 
     // Counters
     public static readonly Counter<long> FilesUploaded

@@ -214,7 +214,7 @@ public sealed class InMemoryCldApiClient : ICldApiClient
     /// <summary>
     /// Returns the first registered connection key or null if none.
     /// </summary>
-    public ulong? FirstConnectionKey => ConnectedKeys.Count > 0 ? ConnectedKeys[0] : (ulong?)null;
+    public ulong? FirstConnectionKey => ConnectedKeys.Count > 0 ? ConnectedKeys[0] : null;
 
     /// <summary>
     /// Resets all recorded state (useful between tests).

@@ -5,7 +5,7 @@ namespace NorvoNo.Core.Testing;
 /// <summary>
 /// No-op implementation of <see cref="INestedSyncRootChecker"/> for unit tests.
 /// Reports "no nested sync root" which is the success path for normal onboarding.
-/// Tests that need to exercise the E2 abort path can assign their own checker.
+/// Tests that need to exercise the nested-sync-root abort path can assign their own checker.
 /// </summary>
 public sealed class NoOpNestedSyncRootChecker : INestedSyncRootChecker
 {
