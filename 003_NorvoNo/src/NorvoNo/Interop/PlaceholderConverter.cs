@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32.SafeHandles;
 using Windows.Win32;
 using Windows.Win32.Storage.CloudFilters;
+using Windows.Win32.Storage.FileSystem;
 using NorvoNo.Core.Abstractions;
 using NorvoNo.Core.Sync;
 using NorvoNo.Core.Telemetry;
@@ -186,11 +187,11 @@ public sealed class PlaceholderConverter : IPlaceholderConverter
         {
             var attrs = File.GetAttributes(filePath);
             // FILE_ATTRIBUTE_REPARSE_POINT | FILE_ATTRIBUTE_RECALL_ON_OPEN | FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS
-            const FileAttributes reparseAndOfflinePlaceholder =
+            const FileAttributes placeholderAttributeMask =
                 FileAttributes.ReparsePoint | (FileAttributes)0x00040000 | (FileAttributes)0x00400000;
             // Any one of the three bits is enough, so an ordinary reparse point such as a symlink
             // is also reported as a placeholder.
-            return (attrs & reparseAndOfflinePlaceholder) != 0;
+            return (attrs & placeholderAttributeMask) != 0;
         }
         catch (Exception ex)
         {
@@ -344,11 +345,11 @@ public sealed class PlaceholderConverter : IPlaceholderConverter
             // not conflict with other handles that are still open on the file.
             using var h = CreateFileW(
                 filePath,
-                dwDesiredAccess: 0x000000080u, // FILE_READ_ATTRIBUTES
-                dwShareMode: 0x00000007u,       // FILE_SHARE_READ | WRITE | DELETE
+                dwDesiredAccess: (uint)FILE_ACCESS_RIGHTS.FILE_READ_ATTRIBUTES,
+                dwShareMode: (uint)(FILE_SHARE_MODE.FILE_SHARE_READ | FILE_SHARE_MODE.FILE_SHARE_WRITE | FILE_SHARE_MODE.FILE_SHARE_DELETE),
                 lpSecurityAttributes: IntPtr.Zero,
-                dwCreationDisposition: 3u,      // OPEN_EXISTING
-                dwFlagsAndAttributes: 0x00000080u, // FILE_ATTRIBUTE_NORMAL
+                dwCreationDisposition: (uint)FILE_CREATION_DISPOSITION.OPEN_EXISTING,
+                dwFlagsAndAttributes: (uint)FILE_FLAGS_AND_ATTRIBUTES.FILE_ATTRIBUTE_NORMAL,
                 hTemplateFile: IntPtr.Zero);
 
             // CreateFileW sets the last error because SetLastError is true, so GetLastWin32Error

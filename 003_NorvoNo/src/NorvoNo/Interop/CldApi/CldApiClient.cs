@@ -327,7 +327,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
                 // connect attempt.
                 var infoBuffer = stackalloc byte[1024];
                 uint returnedLength = 0;
-                int infoHr = CfGetSyncRootInfoByPathNative(localPath, 0 /* CF_SYNC_ROOT_INFO_BASIC */, infoBuffer, 1024, &returnedLength);
+                int infoHr = CfGetSyncRootInfoByPathNative(localPath, (int)CF_SYNC_ROOT_INFO_CLASS.CF_SYNC_ROOT_INFO_BASIC, infoBuffer, 1024, &returnedLength);
                 _logger.LogInformation("CldAPI: CfGetSyncRootInfoByPath HRESULT=0x{Hr:X8} returned={Bytes} for {PathHash}",
                     (uint)infoHr, returnedLength, TelemetryPii.SanitizePath(localPath));
             }
@@ -336,7 +336,9 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
             //   0x0002 = CF_CONNECT_FLAG_REQUIRE_PROCESS_INFO
             //   0x0004 = CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH
             //   0x0008 = CF_CONNECT_FLAG_BLOCK_SELF_IMPLICIT_HYDRATION
-            uint cfConnectFlags = 0x000E;  // = 0x0002 | 0x0004 | 0x0008
+            uint cfConnectFlags = (uint)(CF_CONNECT_FLAGS.CF_CONNECT_FLAG_REQUIRE_PROCESS_INFO
+                | CF_CONNECT_FLAGS.CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH
+                | CF_CONNECT_FLAGS.CF_CONNECT_FLAG_BLOCK_SELF_IMPLICIT_HYDRATION);
             // Written by CfConnectSyncRoot; it is read only after the HRESULT check below has
             // passed.
             CF_CONNECTION_KEY connectionKey = default;
@@ -453,7 +455,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
                 nativePlaceholders[i].Flags = CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC;
 
                 // FileAttributes: directory vs normal file.
-                uint fs_meta_attrs = (uint)(p.IsDirectory
+                uint fileAttributes = (uint)(p.IsDirectory
                     ? FILE_FLAGS_AND_ATTRIBUTES.FILE_ATTRIBUTE_DIRECTORY
                     : FILE_FLAGS_AND_ATTRIBUTES.FILE_ATTRIBUTE_NORMAL);
 
@@ -465,7 +467,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
                     FileSize = p.IsDirectory ? 0 : p.Size,
                     BasicInfo = new Windows.Win32.Storage.FileSystem.FILE_BASIC_INFO
                     {
-                        FileAttributes = fs_meta_attrs,
+                        FileAttributes = fileAttributes,
                         CreationTime = p.ServerCreated.ToFileTime(),
                         LastWriteTime = p.ServerUpdated.ToFileTime(),
                         LastAccessTime = p.ServerUpdated.ToFileTime(),
@@ -477,12 +479,11 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
             // cldapi reports how many entries it processed; a shortfall is only logged and does
             // not throw.
             uint entriesProcessed = 0;
-            var span = nativePlaceholders.AsSpan();
             // A failure before any entry was processed (e.g. a parent outside a connected sync
             // root) throws; failures of single entries show only as entriesProcessed below n.
             var createHr = PInvoke.CfCreatePlaceholders(
                 parentPath,
-                span,
+                nativePlaceholders.AsSpan(),
                 CF_CREATE_FLAGS.CF_CREATE_FLAG_NONE,
                 &entriesProcessed);
             if (createHr.Value < 0 && entriesProcessed == 0)
@@ -908,7 +909,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
 
-        // T042: Dehydration via oplock + CfCloseHandle pattern.
+        // Dehydration via oplock + CfCloseHandle pattern.
         // CfDehydratePlaceholder is called on a handle obtained via CfOpenFileWithOplock.
 
         // Step 1: Acquire oplock on the placeholder file
@@ -965,7 +966,7 @@ public sealed class CldApiClient : ICldApiClient, IAsyncDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
 
-        // T043: Hydration via oplock + CfHydratePlaceholder pattern
+        // Hydration via oplock + CfHydratePlaceholder pattern
         // Same pattern as dehydration: acquire oplock, hydrate, release oplock
 
         // Step 1: Acquire oplock on the placeholder file
