@@ -64,10 +64,10 @@ public partial class App : Application
         var startMinimized = args.Contains("--minimized", StringComparer.OrdinalIgnoreCase);
 
         // Resolve AppData paths for logs and the local state store
-        var pubLocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // Logs and the state database share this per-user folder, which is created before logging
         // starts.
-        var appDataPath = Path.Combine(pubLocalAppData, "Evmeto", "Files");
+        var appDataPath = Path.Combine(localAppData, "Evmeto", "Files");
         // State database with a fixed name.
         var dbPath = Path.Combine(appDataPath, "state.db");
 
@@ -202,7 +202,7 @@ public partial class App : Application
             _host.Services.GetRequiredService<IToastNotificationService>()
                 .ShowSecurityWarning(
                     "NorvoNo - sign in again",
-                    "Your Evmeto session has expired. Sign in again to continue.");
+                    SessionExpiredException.DefaultMessage);
         }
         catch (Exception toastEx)
         {
@@ -318,7 +318,7 @@ public partial class App : Application
         });
 
         // Storage options, bound from the "Storage" configuration section.
-        services.AddOptions<StorageOptions>().BindConfiguration("Storage");
+        services.AddOptions<StorageOptions>().BindConfiguration(StorageOptions.SectionName);
 
         // Callback dispatcher
         services.AddSingleton<CallbackDispatcher>(sp =>
@@ -340,13 +340,12 @@ public partial class App : Application
             // A missing or unparsable value falls back to 2 minutes. For example, "00:02:00" and
             // "junk" both give 2 minutes, while "00:05:00" gives 5.
             var configuredPollInterval = ctx.Configuration["ReliableSync:DeltaPollInterval"];
-            var opts = new ReliableSyncOptions
+            return new ReliableSyncOptions
             {
                 DeltaPollInterval = TimeSpan.TryParse(configuredPollInterval, out var interval)
                     ? interval
                     : TimeSpan.FromMinutes(2),
             };
-            return opts;
         });
         services.AddSingleton<ReliableSyncCoordinator>();
 

@@ -242,11 +242,11 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
             // Window has elapsed — show immediately
             _lastSuccessToast = now;
             var count = _pendingSuccessCount;
-            var f = _pendingSuccessFileName;
-            var t = _pendingSuccessTeamName;
+            var pendingFileName = _pendingSuccessFileName;
+            var pendingTeamName = _pendingSuccessTeamName;
             _pendingSuccessCount = 0;
 
-            ShowSuccessToastInternal(count, f, t);
+            ShowSuccessToastInternal(count, pendingFileName, pendingTeamName);
         }
     }
 
@@ -259,8 +259,8 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
             if (_pendingSuccessCount == 0) return;
 
             var count = _pendingSuccessCount;
-            var f = _pendingSuccessFileName;
-            var t = _pendingSuccessTeamName;
+            var pendingFileName = _pendingSuccessFileName;
+            var pendingTeamName = _pendingSuccessTeamName;
             _pendingSuccessCount = 0;
             // Resetting the timestamp here means the next upload within 30 seconds of a flush is
             // coalesced again rather than shown at once.
@@ -268,7 +268,7 @@ public sealed class WindowsToastNotificationService : IToastNotificationService,
             _successCoalesceTimer?.Dispose();
             _successCoalesceTimer = null;
 
-            ShowSuccessToastInternal(count, f, t);
+            ShowSuccessToastInternal(count, pendingFileName, pendingTeamName);
         }
     }
 

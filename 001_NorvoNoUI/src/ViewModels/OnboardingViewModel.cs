@@ -389,8 +389,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
             Multiselect = false,
         };
 
-        var show = dialog.ShowDialog();
-        if (show != true)
+        if (dialog.ShowDialog() != true)
         {
             return;
         }
