@@ -51,6 +51,12 @@ public sealed class SqliteConnectionProvider : IDisposable, IAsyncDisposable
             cursor     TEXT NOT NULL,
             updated_at TEXT NOT NULL
         );
+        -- A cursor belongs to a mounted team: it goes with the team's root, so a team mounted again
+        -- gets an initial sync.
+        CREATE TRIGGER IF NOT EXISTS sync_roots_delete_cursor AFTER DELETE ON sync_roots
+        BEGIN
+            DELETE FROM sync_cursors WHERE team_id = old.team_id;
+        END;
 
         CREATE TABLE IF NOT EXISTS upload_queue (
             id              INTEGER PRIMARY KEY,
